@@ -89,6 +89,21 @@ namespace OSIsoft.AFModeler {
         // This is used to help cleanup Displays that are closed
         System.Collections.ArrayList mRemovedDisplays = null;
 
+        /// <summary>
+        /// Creates the menu handler; bCreateMenus adds the add-in's items to ProcessBook's menus.
+        /// </summary>
+        public AFModelerMenu(Connect connect, bool bCreateMenus) {
+            AFUtilities.TrackMemoryAddInstance(this.GetType().Name);
+            mConnect = connect;
+            dispEventHandlers = new System.Collections.Specialized.HybridDictionary();
+            buttonEvents = new System.Collections.ArrayList();
+            mRemovedDisplays = new System.Collections.ArrayList();
+            eventHandler = new ECommandBarButtonEvents_ClickEventHandler(Click);
+            if (bCreateMenus) {
+                CreateAFMenu();
+            }
+        }
+
         private void DisposeDisplayHandlers() {
             try {
                 DisplayEventHandler dispHandler = null;

@@ -6,6 +6,7 @@ namespace OSIsoft.AFModeler
 
 	using PBObjLib;
 	using PBSymLib;
+	using IDualConnector = PBObjLib.IDualConnector;
 
 	#region MyMarshalRelease
 	public sealed class MyMarshalRelease

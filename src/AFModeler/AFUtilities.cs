@@ -16,7 +16,6 @@ using OSIsoft.AF.Analysis;
 using OSIsoft.AF.EventFrame;
 using OSIsoft.PB.AF2;
 using OSIsoft.AFModeler.HelperRoutines;
-using OSIsoft.AFModeler.ProcessBook.Forms;
 using OSIsoft.AF.Diagnostics;
 using System.Windows.Forms;
 
@@ -652,7 +651,7 @@ namespace OSIsoft.AFModeler
             {
                 return (null);
             }
-            IPIPersist pipersistObj = AFPersist.GetPIPersistObject(strPersist);
+            IPIPersist pipersistObj = (IPIPersist)AFPersist.GetPIPersistObject(strPersist);
             return pipersistObj;
         }
 

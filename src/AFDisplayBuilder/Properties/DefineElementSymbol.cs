@@ -3,16 +3,11 @@ using System.ComponentModel;
 using System.Text;
 using System.Drawing;
 using System.Windows.Forms;
-using DataSet = OSIsoft.DataSet;
 
 using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.Data;
 
-using PI = OSIsoft.PI;
-using PITimeServer;
-using OSIsoft.ProcessBook;
-using OSIsoft.Utilities;
 using PBTrend = PBObjLib.Trend;
 using OSIsoft.AF.Time;
 using OSIsoft.AF.PI;

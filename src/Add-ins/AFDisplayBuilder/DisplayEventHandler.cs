@@ -16,6 +16,8 @@ using OSIsoft.AFModeler.HelperRoutines;
 using OSIsoft.PB.AF2;
 using PBObjLib;
 using PBSymLib;
+using pbSYMBOLTYPE = PBObjLib.pbSYMBOLTYPE;
+using IDualAttachment = PBObjLib.IDualAttachment;
 using SvgConverter;
 
 namespace OSIsoft.AFModeler
@@ -193,6 +195,51 @@ namespace OSIsoft.AFModeler
                 beforeSymbolDeleteEvent = null;
                 activateEvent = null;
                 deactivateEvent = null;
+            }
+            catch (System.Exception exception)
+            {
+                MessageBox.Show(exception.Message, "AF Display Builder Add-in");
+            }
+        }
+
+        /// <summary>
+        /// Subscribes the handlers to the display's events, once; UnregisterEvents removes them.
+        /// </summary>
+        internal void EstablishEvents()
+        {
+            if (mbEventsEstablished)
+            {
+                return;
+            }
+            try
+            {
+                mbEventsEstablished = true;
+                ToolTipTextEvent = new EDisplay_ToolTipTextEventHandler(ToolTipText);
+                PBDisplay.ToolTipText += ToolTipTextEvent;
+                terminateEvent = new EDisplay_TerminateEventHandler(DisplayTerminate);
+                PBDisplay.Terminate += terminateEvent;
+                openEvent = new EDisplay_OpenEventHandler(Open);
+                PBDisplay.Open += openEvent;
+                selectionChangeEvent = new EDisplay_SelectionChangeEventHandler(SelectionChange);
+                PBDisplay.SelectionChange += selectionChangeEvent;
+                onOleDropEvent = new EDisplay_OnOleDropEventHandler(OnOleDrop);
+                PBDisplay.OnOleDrop += onOleDropEvent;
+                beforeSymbolAddedEvent = new EDisplay_BeforeSymbolAddedEventHandler(BeforeSymbolAdded);
+                PBDisplay.BeforeSymbolAdded += beforeSymbolAddedEvent;
+                afterSymbolAddedEvent = new EDisplay_AfterSymbolAddedEventHandler(AfterSymbolAdded);
+                PBDisplay.AfterSymbolAdded += afterSymbolAddedEvent;
+                beforeRightClickEvent = new EDisplay_BeforeRightClickEventHandler(BeforeRightClick);
+                PBDisplay.BeforeRightClick += beforeRightClickEvent;
+                beforeDoubleClickEvent = new EDisplay_BeforeDoubleClickEventHandler(BeforeDoubleClick);
+                PBDisplay.BeforeDoubleClick += beforeDoubleClickEvent;
+                beforeSymbolDeleteEvent = new EDisplay_BeforeSymbolDeleteEventHandler(BeforeSymbolDelete);
+                PBDisplay.BeforeSymbolDelete += beforeSymbolDeleteEvent;
+                // other events
+                EDisplay_Event eventHandler = PBDisplay;
+                activateEvent = new EDisplay_ActivateEventHandler(DisplayActivate);
+                eventHandler.Activate += activateEvent;
+                deactivateEvent = new EDisplay_DeactivateEventHandler(DisplayDeactivate);
+                eventHandler.Deactivate += deactivateEvent;
             }
             catch (System.Exception exception)
             {

@@ -8,7 +8,6 @@ using OSIsoft.AF;
 using OSIsoft.AF.Asset;
 using OSIsoft.AF.UI;
 using OSIsoft.AF.Modeling;
-using OSIsoft.PBObjLib;
 
 namespace OSIsoft.AFModeler
 {

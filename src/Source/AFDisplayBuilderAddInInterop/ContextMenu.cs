@@ -14,7 +14,6 @@ using OSIsoft.AFModeler.HelperRoutines;
 using System.Collections.Specialized;
 using System.Collections.Generic;
 using System.IO;
-using AFDataSet;
 using Microsoft.Win32;
 using FoundationAFControls.AFEditor;
 
@@ -28,6 +27,18 @@ namespace OSIsoft.AFModeler
     {
         bool disposed;
         private PBObjLib.ECommandBarButtonEvents_ClickEventHandler eventHandler;
+
+        /// <summary>
+        /// Adds the add-in's items to ProcessBook's display context menu.
+        /// </summary>
+        public ContextMenu(Connect connect)
+        {
+            AFUtilities.TrackMemoryAddInstance(GetType().Name);                     //      !TRACK MEMORY!
+            mConnect = connect;
+            mButtonEvents = new System.Collections.ArrayList();
+            eventHandler = new PBObjLib.ECommandBarButtonEvents_ClickEventHandler(Click);
+            ModifyContextMenu();
+        }
 
         ~ContextMenu()
         {
@@ -946,7 +957,7 @@ namespace OSIsoft.AFModeler
                         else if (AFUtilities.IsAttributeSymbol(oldSym))
                         {
                             afObject = mConnect.Dataset.GetAttribute(oldSym);
-                            mConnect.setPropertyObject(afObject);
+                            mConnect.setPropertyObject((AFAttribute)afObject);
                             mConnect.ShowPropertyView(true, true);
                         }
                         MyMarshalRelease.ComRelease(oldSym);

@@ -428,12 +428,12 @@ namespace OSIsoft.AFModeler
 
         private void btnHelp_Click(object sender, EventArgs e)
         {
-            Help.ShowHelp(this, this.helpProvider1, true, true, false);
+            OSIsoft.PB.Utilities.Help.ShowHelp(this, this.helpProvider1, true, true, false);
         }
 
         private void Preferences_HelpRequested(object sender, HelpEventArgs hlpevent)
         {
-            Help.ShowHelp(this, this.helpProvider1, true, true, false);
+            OSIsoft.PB.Utilities.Help.ShowHelp(this, this.helpProvider1, true, true, false);
         }
 
 		private void txtCopyright_Click(object sender, EventArgs e)

@@ -7,6 +7,7 @@ using PBObjLib;
 using PBSymLib;
 using OSIsoft.PB.Utilities;
 using OSIsoft.PB.Utilities.Events;
+using ConnectionPoint = OSIsoft.PB.Utilities.Events.ConnectionPoint;
 
 //Added for AF
 using OSIsoft.AF;

@@ -6,6 +6,7 @@ namespace OSIsoft.AFModeler
     using System.Diagnostics.CodeAnalysis;
     using System.Text;
 
+    using OSIsoft.AF;
     using OSIsoft.AF.Asset;
     using OSIsoft.AF.Modeling;
 
