@@ -196,7 +196,7 @@ namespace OSIsoft.AFModeler
                 {
                     if (sym.Name != el.Name)
                     {
-                        string name = AFUtilities.FindElementSymbolUniqueName(this.mDisplay, el, null);
+                        string name = AFUtilities.FindElementSymbolUniqueName(this.mDisplay, el, sym);
                         try
                         {
                             if (!string.IsNullOrEmpty(name))

@@ -1741,7 +1741,7 @@ namespace OSIsoft.AFModeler
             if (mostRecentLinkUpdateUTC != null)
             {
               string symUTCTime = mostRecentLinkUpdateUTC.ToString();
-              symTime = Convert.ToInt64(symUTCTime);
+              symTime = Convert.ToDouble(symUTCTime);
             }
           }
           if (namedValue == null)

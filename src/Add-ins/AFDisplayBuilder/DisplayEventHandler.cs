@@ -2284,8 +2284,8 @@ namespace OSIsoft.AFModeler
             }
             if (((anchorPosition == "Bottom") && (position == "Top"))
                 || ((anchorPosition == "Right") && (position == "Left"))
-                || ((anchorPosition == "Top") && (position == "Top"))
-                || ((anchorPosition == "Left") && (position == "Left")))
+                || ((anchorPosition == "Top") && (position == "Bottom"))
+                || ((anchorPosition == "Left") && (position == "Right")))
             {
                 return true;
             }
@@ -2450,10 +2450,6 @@ namespace OSIsoft.AFModeler
                                 {
                                     tempRect = AFUtilities.SymbolRect(symbolInfo.MainSymbol);
                                     otherInLabelRect = tempRect;
-                                    if ((usedMainPosition == "Left") && HorizontalPosition(otherUsedLabelPosition))
-                                    {
-                                        otherUsedLabelPosition = OppositePosition(otherUsedLabelPosition);
-                                    }
                                 }
                                 tempRect = LayoutLabels(currentSymbolInfo, false, tempRect, ref otherInLabelRect, usedMainPosition, otherUsedLabelPosition);
                                 inLabelRect = AFUtilities.Union(inLabelRect, otherInLabelRect);
