@@ -6,31 +6,49 @@ using OSIsoft.AF.Asset;
 
 namespace OSIsoft.AF.UI
 {
-    /// <summary>Searches the database's elements (all levels, or those below RootElement) by name.</summary>
-    public class ElementSearchDialog : Form
+    /// <summary>A search dialog: a name filter, a Search button filling the result list, OK taking what is picked.</summary>
+    public abstract class AFSearchDialog<T> : Form where T : AFObject
     {
         public TextBox txtFilter;
         public Button btnSearch, btnOK, btnCancel;
         public ListBox lstResults = new ListBox { Name = "lstResults", IntegralHeight = false };
+        private readonly AFNamedCollectionList<T> mPicked = new AFNamedCollectionList<T>();
 
-        public ElementSearchDialog()
+        protected AFSearchDialog(string caption)
         {
-            UIHelp.Dialog(this, "Element Search", lstResults, UIHelp.SearchRow(out txtFilter, out btnSearch), out btnOK, out btnCancel);
+            UIHelp.Dialog(this, caption, lstResults, UIHelp.SearchRow(out txtFilter, out btnSearch), out btnOK, out btnCancel);
             MultiSelect = false;
-            btnSearch.Click += (s, e) => Search();
-            btnOK.Click += (s, e) => { Elements.Clear(); Elements.AddRange(UIHelp.Selected<AFElement>(lstResults)); };
+            btnSearch.Click += (s, e) =>
+            {
+                lstResults.Items.Clear();
+                foreach (T found in Search())
+                    if (UIHelp.Like(found.Name, txtFilter.Text)) lstResults.Items.Add(new UIHelp.Item(found, found.GetPath()));
+            };
+            btnOK.Click += (s, e) => { mPicked.Clear(); mPicked.AddRange(UIHelp.Selected<T>(lstResults)); };
             lstResults.DoubleClick += (s, e) => btnOK.PerformClick();
         }
 
-        private AFDatabase mDatabase;
-        public AFElement RootElement { get; set; }
-        public AFNamedCollectionList<AFElement> Elements { get; } = new AFNamedCollectionList<AFElement>();
+        protected AFNamedCollectionList<T> Picked => mPicked;
 
         public bool MultiSelect
         {
             get { return lstResults.SelectionMode == SelectionMode.MultiExtended; }
             set { lstResults.SelectionMode = value ? SelectionMode.MultiExtended : SelectionMode.One; }
         }
+
+        /// <summary>The objects the filter is applied to.</summary>
+        protected abstract IEnumerable<T> Search();
+    }
+
+    /// <summary>Searches the database's elements (all levels, or those below RootElement) by name.</summary>
+    public class ElementSearchDialog : AFSearchDialog<AFElement>
+    {
+        private AFDatabase mDatabase;
+
+        public ElementSearchDialog() : base("Element Search") { }
+
+        public AFElement RootElement { get; set; }
+        public AFNamedCollectionList<AFElement> Elements => Picked;
 
         public DialogResult ShowDialog(AFDatabase database)
         {
@@ -38,48 +56,27 @@ namespace OSIsoft.AF.UI
             return ShowDialog();
         }
 
-        private void Search()
+        protected override IEnumerable<AFElement> Search()
         {
-            lstResults.Items.Clear();
             IEnumerable<AFElement> roots = RootElement != null ? RootElement.Elements : mDatabase != null ? mDatabase.Elements : null;
-            if (roots == null) return;
-            foreach (AFElement e in UIHelp.All(roots))
-                if (UIHelp.Like(e.Name, txtFilter.Text)) lstResults.Items.Add(new UIHelp.Item(e, e.GetPath()));
+            return roots == null ? new AFElement[0] : UIHelp.All(roots);
         }
     }
 
     /// <summary>Searches the attributes of every element of the database by name.</summary>
-    public class AttributeSearchDialog : Form
+    public class AttributeSearchDialog : AFSearchDialog<AFAttribute>
     {
-        public TextBox txtFilter;
-        public Button btnSearch, btnOK, btnCancel;
-        public ListBox lstResults = new ListBox { Name = "lstResults", IntegralHeight = false };
-
-        public AttributeSearchDialog()
-        {
-            UIHelp.Dialog(this, "Attribute Search", lstResults, UIHelp.SearchRow(out txtFilter, out btnSearch), out btnOK, out btnCancel);
-            MultiSelect = false;
-            btnSearch.Click += (s, e) => Search();
-            btnOK.Click += (s, e) => { Attributes.Clear(); Attributes.AddRange(UIHelp.Selected<AFAttribute>(lstResults)); };
-            lstResults.DoubleClick += (s, e) => btnOK.PerformClick();
-        }
+        public AttributeSearchDialog() : base("Attribute Search") { }
 
         public AFDatabase Database { get; set; }
-        public AFNamedCollectionList<AFAttribute> Attributes { get; } = new AFNamedCollectionList<AFAttribute>();
+        public AFNamedCollectionList<AFAttribute> Attributes => Picked;
 
-        public bool MultiSelect
+        protected override IEnumerable<AFAttribute> Search()
         {
-            get { return lstResults.SelectionMode == SelectionMode.MultiExtended; }
-            set { lstResults.SelectionMode = value ? SelectionMode.MultiExtended : SelectionMode.One; }
-        }
-
-        private void Search()
-        {
-            lstResults.Items.Clear();
-            if (Database == null) return;
+            if (Database == null) yield break;
             foreach (AFElement e in UIHelp.All(Database.Elements))
                 foreach (AFAttribute a in e.Attributes)
-                    if (UIHelp.Like(a.Name, txtFilter.Text)) lstResults.Items.Add(new UIHelp.Item(a, a.GetPath()));
+                    yield return a;
         }
     }
 }
