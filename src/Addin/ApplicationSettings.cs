@@ -267,7 +267,7 @@ namespace OSIsoft.AFModeler {
     }
     internal void RestoreAttributePosition() {
       if (0 < tempAttributePositions.Count) {
-        AttributePosition = tempAttributePositions[0].ToString();
+        AttributePosition = (string)tempAttributePositions[0];
         tempAttributePositions.RemoveAt(0);
       } else {
         Debug.Assert(mbShowRestoreAsserts);

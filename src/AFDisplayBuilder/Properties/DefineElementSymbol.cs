@@ -54,7 +54,7 @@ namespace OSIsoft.AFModeler
                 this.bitmapRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
                 this.ellipseRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
                 this.lineRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
-                this.polygonRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
+                this.compositeRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
                 this.polylineRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
                 this.rectangleRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
                 this.textRadioButton.CheckedChanged += new EventHandler(CheckedChanged);
