@@ -213,6 +213,7 @@ namespace OSIsoft.AFModeler
                     }
 
                     AFUtilities.SetElementNamedValues(sym, el);
+                    mConnect.FindDisplayEventHandler(this.mDisplay).RepairSymbol(sym, el);   // value symbols to the new path
 
                     // refresh the name and description labels of the element symbol
                     ArrayList labels = AFUtilities.FindElementLabelSymbol(sym);

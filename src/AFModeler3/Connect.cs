@@ -1703,6 +1703,7 @@ namespace OSIsoft.AFModeler
         }
         foreach (PBObjLib.Symbol sym in theSyms)
         {
+          if (syms.Item(sym.Name) != sym) continue;   // removed with a symbol rebuilt before it
           UpgradeSymbol(sym, true);
 
           MyMarshalRelease.ComRelease(sym);

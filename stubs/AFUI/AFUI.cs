@@ -132,6 +132,7 @@ namespace OSIsoft.AF.UI
     public class AFTreeView : TreeView
     {
         private object mRoot;
+        private object mSelection;
 
         public object AFRoot
         {
@@ -139,6 +140,7 @@ namespace OSIsoft.AF.UI
             set
             {
                 mRoot = value;
+                mSelection = null;
                 BeginUpdate();
                 Nodes.Clear();
                 IEnumerable items = value as IEnumerable ?? (value == null ? new object[0] : new[] { value });
@@ -158,9 +160,16 @@ namespace OSIsoft.AF.UI
                 foreach (AFElement c in e.Elements) Add(n.Nodes, c);
         }
 
+        /// <summary>The object of the node last selected; Mono's TreeView loses SelectedNode when its dialog closes.</summary>
         public object AFSelection
         {
-            get { return SelectedNode == null ? null : SelectedNode.Tag; }
+            get { return mSelection; }
+        }
+
+        protected override void OnAfterSelect(TreeViewEventArgs e)
+        {
+            mSelection = e.Node == null ? null : e.Node.Tag;
+            base.OnAfterSelect(e);
         }
 
         /// <summary>Selects and shows the node of obj; null if obj is not in the tree.</summary>

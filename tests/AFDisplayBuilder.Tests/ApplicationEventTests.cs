@@ -27,9 +27,9 @@ namespace AFDisplayBuilder.Tests
             return s;
         }
 
-        private static AddinHost Connected()
+        private static AddinHost Connected(string settings = null)
         {
-            AddinHost host = new AddinHost();
+            AddinHost host = SymbolBuildingTests.Host(settings);
             PISystem system = new PISystems().DefaultPISystem;
             host.Addin.SetPISystem(system);
             host.Addin.SetAFDatabase(system.Databases["Plant"]);
@@ -79,20 +79,22 @@ namespace AFDisplayBuilder.Tests
             }
         }
 
-        [Fact]
-        public void OnIdleAPastedNameLabelShowsTheElementItIsAttachedTo()
+        [Theory]
+        [InlineData("Name", "Reactor", "Agitator")]
+        [InlineData("Description", "Stirred reactor", "Reactor agitator")]
+        public void OnIdleAPastedLabelShowsTheElementItIsAttachedTo(string kind, string copied, string shown)
         {
-            using (AddinHost host = Connected())
+            using (AddinHost host = Connected("LabelDescription=True"))
             {
                 host.Display.DropText(@"\\AFServer1\Plant\Unit 1\Reactor", 100, 400);
                 Symbol reactor = host.Display.Symbols.Cast<Symbol>().First(s => s.AttachedToSymbol == null && s.Type != 4);
                 Symbol agitator = host.Display.Symbols.Cast<Symbol>().First(s => s.AttachedToSymbol == reactor && s.Type != 4);
-                Symbol copy = host.Display.Paste(Label(reactor));
+                Symbol copy = host.Display.Paste(reactor.SymbolAttachments.Cast<Symbol>().First(s => s.NamedValues.Item("ElementLabel")?.Value as string == kind));
                 agitator.SymbolAttachments.Add(copy.Name);
-                Assert.Equal("Reactor", Text(copy));
+                Assert.Equal(copied, Text(copy));
 
                 host.App.Idle();
-                Assert.Equal("Agitator", Text(copy));
+                Assert.Equal(shown, Text(copy));
             }
         }
 
@@ -195,18 +197,21 @@ namespace AFDisplayBuilder.Tests
         }
 
         [Fact]
-        public void RenamedElementKeepsItsSymbolNameAndItsNamedValuesAndLabelFollow()
+        public void RenamedElementKeepsItsSymbolNameAndItsNamedValuesLabelAndValuesFollow()
         {
-            using (AddinHost host = Connected())
+            using (AddinHost host = Connected("GenerateDefaultAttributes=True"))
             {
                 host.Display.DropText(@"\\AFServer1\Plant\Unit 1\Reactor", 100, 400);
                 Symbol reactor = host.Display.Symbols.Cast<Symbol>().First(s => s.AttachedToSymbol == null && s.Type != 4);
+                Symbol level = reactor.SymbolAttachments.Cast<Symbol>().Single(s => s.Type == 8);
                 string name = reactor.Name;
 
                 RenameElsewhere(host, "Reactor", "Reactor R1");
                 Assert.Equal(name, reactor.Name);
                 Assert.EndsWith(@"\Unit 1\Reactor R1", (string)reactor.NamedValues.Item("ObjectRestore").Value);
                 Assert.Equal("Reactor R1", Text(Label(reactor)));
+                Assert.Equal(@"AF2.\\AFServer1\Plant\Unit 1\Reactor R1|Level", level.GetTagName(1));
+                Assert.NotNull(((AFDataSet)host.App.Datasets.Item("AF2").DatasetProvider).GetAttribute(level));
 
                 RenameElsewhere(host, "Reactor R1", "Reactor R2");
                 Assert.Equal(name, reactor.Name);

@@ -144,6 +144,25 @@ namespace AFDisplayBuilder.Tests
             }
         }
 
+        [Fact]
+        public void AssignToComponentStoresTheGraphicOnTheTemplateClickedInTheTree()
+        {
+            using (AddinHost host = new AddinHost())
+            {
+                host.Display.Select(host.Display.Symbols.Add(pbSYMBOLTYPE.pbSymbolPOLYGON, null));
+                using (Modal m = new Modal(Modal.Do(f =>
+                {
+                    TreeView tree = Modal.Control<TreeView>(f, "afTreeView");
+                    tree.SelectedNode = tree.Nodes.Cast<TreeNode>().Single(n => n.Text == "Pump");
+                }, "OK")))
+                {
+                    host.Click("ASSIGN_SYMBOL_TO_TEMPLATE_MENU_ITEM");
+                    Assert.Single(m.Seen);
+                }
+                Assert.Contains("polygon", File.ReadAllText(host.StoreFile));
+            }
+        }
+
         [Theory]
         [InlineData("Yes", true)]
         [InlineData("No", false)]

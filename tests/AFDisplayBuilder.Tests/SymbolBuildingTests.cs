@@ -255,6 +255,26 @@ namespace AFDisplayBuilder.Tests
         }
 
         [Fact]
+        public void UpgradeSymbolsKeepsARebuiltSubElementAttachedToItsRebuiltParent()
+        {
+            using (AddinHost host = Host(null, "<Element Name='Skid' Template='Vessel'><Element Name='Booster' Template='Pump' /></Element>"))
+            {
+                DisplayClass d = host.Display;
+                AFElement booster = host.Find<AFElement>(Unit + @"Skid\Booster");
+                SetGraphic(booster.Parent.Template.ExtendedProperties, Ellipse, 1);
+                SetGraphic(booster.Template.ExtendedProperties, Ellipse, 1);
+                d.DropText(Unit + "Skid", 100, -100);
+                SetGraphic(booster.Parent.Template.ExtendedProperties, Rect, 2);
+                SetGraphic(booster.Template.ExtendedProperties, Rect, 2);
+                host.Addin.UpgradeSymbols();
+                Symbol rebuilt = Assert.Single(d.Symbols.Cast<Symbol>(), s => NamedValue(s, "ObjectRestore")?.EndsWith("Booster") == true);
+                Assert.Same(Get(d, "Skid"), rebuilt.AttachedToSymbol);
+                Assert.Same(rebuilt, Get(d, "Booster label").AttachedToSymbol);
+                Assert.All(d.Symbols.Cast<Symbol>().Where(s => s.Type == 4), s => Assert.NotNull(s.AttachedToSymbol));
+            }
+        }
+
+        [Fact]
         public void AFControlsFindShowAndSetTheDatabaseThroughIAFDBConnect()
         {
             using (AddinHost host = Host())
@@ -285,7 +305,7 @@ namespace AFDisplayBuilder.Tests
         }
 
         /// <summary>The add-in loaded with these settings ("key=value;...") and, if given, these elements added to Unit 1.</summary>
-        private static AddinHost Host(string settings = null, string elements = null)
+        internal static AddinHost Host(string settings = null, string elements = null)
         {
             AddinHost host = new AddinHost(load: false);
             if (elements != null)
