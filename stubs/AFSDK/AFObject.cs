@@ -126,7 +126,7 @@ namespace OSIsoft.AF
             return cur;
         }
 
-        /// <summary>Persist string: Kind;{ID};path (see AF_SURFACE.md).</summary>
+        /// <summary>Persist string: Kind;{ID};path.</summary>
         public string Persist() { return GetType().Name + ";" + UniqueID + ";" + GetPath(); }
 
         public virtual bool IsDirty { get { return mCheckedOut; } }

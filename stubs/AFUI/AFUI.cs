@@ -11,8 +11,6 @@ namespace OSIsoft.AF.UI
 
     public class SelectionChangeEventArgs : EventArgs
     {
-        public SelectionChangeEventArgs(object selectedObject) { SelectedObject = selectedObject; }
-        public object SelectedObject { get; private set; }
     }
 
     /// <summary>Base of the pickers: a drop-down list raising SelectionChange when its choice changes.</summary>
@@ -32,7 +30,7 @@ namespace OSIsoft.AF.UI
                 if (h == null) return;
                 foreach (SelectionChangeEventHandler d in h.GetInvocationList())
                 {
-                    try { d(this, new SelectionChangeEventArgs(cboItems.SelectedItem)); }
+                    try { d(this, new SelectionChangeEventArgs()); }
                     catch (Exception ex) { Trace.WriteLine(ex); }
                 }
             };

@@ -7,12 +7,9 @@ namespace OSIsoft.PB.Utilities
 {
     public static class Help
     {
-        /// <summary>The help keyword of the last ShowHelp call (nothing is shown).</summary>
-        public static string LastTopic { get; private set; }
-
+        /// <summary>Nothing is shown: there is no help file here.</summary>
         public static void ShowHelp(Control parent, HelpProvider helpProvider, bool useKeyword, bool useNavigator, bool showIndex)
         {
-            LastTopic = helpProvider?.GetHelpKeyword(parent);
         }
     }
 }

@@ -100,8 +100,7 @@ namespace PBObjLib
     {
         internal PBCommandBarButtonClass() { }
         public pbButtonStyle Style { get; set; }
-        public string FaceFile { get; private set; }
-        public void LoadFace(string FileName) => FaceFile = FileName;
+        public void LoadFace(string FileName) { }
         public event ECommandBarButtonEvents_ClickEventHandler Click;
 
         // host side: the user's part

@@ -182,9 +182,6 @@ namespace PBObjLib
         /// <summary>The first command-bar button (menus, toolbars, context menu) with this caption ('&' ignored), or null.</summary>
         public PBCommandBarButtonClass FindButton(string caption) => mBars.L.SelectMany(b => ControlsList.Flatten(b.mControls.L))
             .OfType<PBCommandBarButtonClass>().FirstOrDefault(b => Ev.Same(b.Caption?.Replace("&", ""), caption.Replace("&", "")));
-        /// <summary>The buttons that are not ProcessBook's own (those an add-in added), in bar order.</summary>
-        public PBCommandBarButtonClass[] AddedButtons() => mBars.L.SelectMany(b => ControlsList.Flatten(b.mControls.L))
-            .OfType<PBCommandBarButtonClass>().Where(b => !b.BuiltIn).ToArray();
         /// <summary>Clicks the button with this caption; false when there is none.</summary>
         public bool ClickButton(string caption)
         {
@@ -404,9 +401,6 @@ namespace PBObjLib
             Ev.Each(ToolTipText, h => h(ref text, ref symbol));
             return text;
         }
-        /// <summary>Adds a layer (BeforeNew may cancel: null); its LayerSymbols take symbols by name.</summary>
-        public Layer AddLayer(string name) => mLayers.New(this, name);
-        public void MakeActive() => mApp.ActivateDisplay(this);
         public void Close() => mApp.CloseDisplay(this);
     }
 
@@ -840,16 +834,6 @@ namespace PBObjLib
     {
         internal LayerList(List<LayerClass> l = null) : base(l ?? new List<LayerClass>(), x => x.Name) { }
         public Layer Item(object Index) => At(Index);
-        internal Layer New(DisplayClass d, string name)
-        {
-            bool cancel = false;
-            Ev.Each(BeforeNew, h => h(name, ref cancel));
-            if (cancel)
-                return null;
-            var l = new LayerClass(d, name);
-            L.Add(l);
-            return l;
-        }
         public event ELayersEvents_BeforeNewEventHandler BeforeNew;
         public event ELayersEvents_BeforeDeleteEventHandler BeforeDelete;
         public event ELayersEvents_RenameEventHandler Rename;

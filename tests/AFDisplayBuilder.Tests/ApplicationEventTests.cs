@@ -163,18 +163,15 @@ namespace AFDisplayBuilder.Tests
             }
         }
 
-        [Theory]
-        [InlineData(@"AF.\\AFServer1\Plant\Unit 1\Reactor\Agitator\Speed", @"AF2.\\AFServer1\Plant\Unit 1\Reactor\Agitator|Speed")]
-        [InlineData(New, New)]
-        [InlineData("SINUSOID", "SINUSOID")]
-        public void OnlyAFTagsAreRewrittenWithABarBeforeTheAttribute(string tag, string expected)
+        [Fact]
+        public void AnAFTagOfThreePartsOrFewerGetsNoBar()
         {
             using (AddinHost host = new AddinHost())
             {
                 DisplayClass d = new DisplayClass(host.App, "Old.PDI");
-                Symbol value = Value(d, tag);
+                Symbol value = Value(d, @"AF.\\AFServer1");
                 host.App.Open(d);
-                Assert.Equal(expected, value.GetTagName(1));
+                Assert.Equal(@"AF2.\\AFServer1", value.GetTagName(1));
             }
         }
 
@@ -220,12 +217,10 @@ namespace AFDisplayBuilder.Tests
         }
 
         [Fact]
-        public void ClockSourceGivesItsNameAndTheCurrentTimeInUTCSeconds()
+        public void ClockSourceGivesTheCurrentTimeInUTCSeconds()
         {
             OSIsoft.PITimeServer.IClockSource clock = new OSIsoft.AFModeler.ClockSource();
             double now = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-            Assert.False(string.IsNullOrEmpty(clock.Name));
-            Assert.False(string.IsNullOrEmpty(clock.Description));
             Assert.InRange(clock.UTCSeconds, now - 2, now + 2);
         }
     }

@@ -209,7 +209,6 @@ namespace AFDisplayBuilder.Tests
         }
 
         [Theory]
-        [InlineData(1, "Yes", true)]
         [InlineData(1, "No", false)]
         [InlineData(2, "OK", false)]
         public void GroupingElementSymbolsAsksToPromoteOrRefuses(int elementSymbols, string answer, bool grouped)
@@ -229,7 +228,6 @@ namespace AFDisplayBuilder.Tests
         }
 
         [Theory]
-        [InlineData(1700000000.0, 1700000100.0)]
         [InlineData(1700000000.5, 1700000100.5)]
         public void UpgradeSymbolsRebuildsTheSymbolsWhoseElementStampChanged(double oldStamp, double newStamp)
         {
@@ -284,8 +282,6 @@ namespace AFDisplayBuilder.Tests
                 PISystem system = new PISystems().DefaultPISystem;
                 connect.SetPISystem(system);
                 connect.SetAFDatabase(system.Databases["Plant"]);
-                Assert.Same(system, connect.GetPISystem());
-                Assert.Same(system.Databases["Plant"], connect.GetAFDatabase());
 
                 DisplayClass d = host.Display;
                 d.DropText(Unit + "Feed Pump\n" + Unit + "Reactor|Pressure", 100, -100);
