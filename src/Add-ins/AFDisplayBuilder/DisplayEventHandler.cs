@@ -3854,7 +3854,7 @@ namespace OSIsoft.AFModeler
                             IDualText labelSymbol = symbol as IDualText;
                             if ((labelSymbol != null) && (element != null))
                             {
-                                labelSymbol.Contents = AFUtilities.IsDescriptionElementLabelSymbol(symbol) ? element.Description : element.Name;
+                                RepairNameAndDescription(symbol, element);
                             }
                             else
                             {
