@@ -30,20 +30,35 @@ namespace SvgConverter
             return text.ToString();
         }
 
-        /// <summary>Adds the symbols of the SVG document to the display; several top-level ones come back grouped.</summary>
+        /// <summary>Adds the symbols of the SVG document to the display; several top-level ones come back grouped.
+        /// When the document fails, the symbols added for it are removed again before it throws.</summary>
         public Symbol CreateSymbolFromSvgString(ref string svg, ref Display display)
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(svg);
             List<string> selection = display.SelectedSymbols.Cast<Symbol>().Select(s => s.Name).ToList();
-            List<Symbol> created = Create(display, doc.DocumentElement);
-            Symbol result = created.Count == 1 ? created[0] : Group(display, created);
-            display.SelectedSymbols.RemoveAll();
-            foreach (string name in selection)
+            List<string> before = display.Symbols.Cast<Symbol>().Select(s => s.Name).ToList();
+            try
             {
-                display.SelectedSymbols.Add(name);
+                List<Symbol> created = Create(display, doc.DocumentElement);
+                return created.Count == 1 ? created[0] : Group(display, created);
             }
-            return result;
+            catch
+            {
+                foreach (string name in display.Symbols.Cast<Symbol>().Select(s => s.Name).Except(before).ToList())
+                {
+                    display.Symbols.Remove(name);
+                }
+                throw;
+            }
+            finally
+            {
+                display.SelectedSymbols.RemoveAll();
+                foreach (string name in selection)
+                {
+                    display.SelectedSymbols.Add(name);
+                }
+            }
         }
 
         private static void Write(XmlWriter w, Symbol s)

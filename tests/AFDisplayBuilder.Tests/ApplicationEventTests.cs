@@ -198,9 +198,14 @@ namespace AFDisplayBuilder.Tests
         {
             using (AddinHost host = Connected("GenerateDefaultAttributes=True"))
             {
+                AFElementTemplate vessel = host.Find<AFElement>(@"\\AFServer1\Plant\Unit 1\Reactor").Template;
+                vessel.ExtendedProperties["ProcessBook.AFModeler.Graphic"] =
+                    @"<svg xmlns='http://www.w3.org/2000/svg'><rect width='100' height='60'/><text data-pb-type='8' data-tag='AF2.\\AFServer1\Plant\Vessel|Temperature'>0</text></svg>";
+                vessel.CheckIn();
                 host.Display.DropText(@"\\AFServer1\Plant\Unit 1\Reactor", 100, 400);
                 Symbol reactor = host.Display.Symbols.Cast<Symbol>().First(s => s.AttachedToSymbol == null && s.Type != 4);
                 Symbol level = reactor.SymbolAttachments.Cast<Symbol>().Single(s => s.Type == 8);
+                Symbol temperature = ((Composite)reactor).GroupedSymbols.Cast<Symbol>().Single(s => s.Type == 8);
                 string name = reactor.Name;
 
                 RenameElsewhere(host, "Reactor", "Reactor R1");
@@ -208,7 +213,8 @@ namespace AFDisplayBuilder.Tests
                 Assert.EndsWith(@"\Unit 1\Reactor R1", (string)reactor.NamedValues.Item("ObjectRestore").Value);
                 Assert.Equal("Reactor R1", Text(Label(reactor)));
                 Assert.Equal(@"AF2.\\AFServer1\Plant\Unit 1\Reactor R1|Level", level.GetTagName(1));
-                Assert.NotNull(((AFDataSet)host.App.Datasets.Item("AF2").DatasetProvider).GetAttribute(level));
+                Assert.Equal(@"AF2.\\AFServer1\Plant\Unit 1\Reactor R1|Temperature", temperature.GetTagName(1));
+                Assert.All(new[] { level, temperature }, s => Assert.NotNull(((AFDataSet)host.App.Datasets.Item("AF2").DatasetProvider).GetAttribute(s)));
 
                 RenameElsewhere(host, "Reactor R1", "Reactor R2");
                 Assert.Equal(name, reactor.Name);

@@ -122,7 +122,7 @@ namespace AFDisplayBuilder.Tests
         [Theory]
         [InlineData(Ellipse, Rect, 3, "1")]
         [InlineData(null, Ellipse, 3, "2")]
-        [InlineData("<svg", null, 2, null)]
+        [InlineData("<svg xmlns='http://www.w3.org/2000/svg'><rect width='100' height='60'/><ellipse cx='abc'/></svg>", null, 2, null)]
         public void GraphicOfTheElementOrElseItsTemplateGivesTheSymbol(string elementSvg, string templateSvg, int kind, string stamp)
         {
             using (AddinHost host = Host())
@@ -137,6 +137,7 @@ namespace AFDisplayBuilder.Tests
                 Assert.Equal(tank.UniqueID, NamedValue(sym, "AFElementName"));
                 Assert.Equal(stamp, NamedValue(sym, "ProcessBook.AFDisplayBuilder.UTCChanged"));
                 Assert.Equal(stamp == null ? new[] { "|" + host.Resource("SVG_CONVERSION_FAILED") } : new string[0], modal.Seen);
+                Assert.All(host.Display.Symbols.Cast<Symbol>(), s => Assert.True(s == sym || s.AttachedToSymbol == sym));
             }
         }
 
