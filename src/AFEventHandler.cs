@@ -213,8 +213,9 @@ namespace OSIsoft.AFModeler
                     }
 
                     AFUtilities.SetElementNamedValues(sym, el);
-                    mConnect.FindDisplayEventHandler(this.mDisplay).RepairSymbol(sym, el);   // value symbols to the new path
-                    mConnect.FindDisplayEventHandler(this.mDisplay).FixupCompositeSymbol(sym, el);   // and the values inside a composite
+                    DisplayEventHandler deh = mConnect.FindDisplayEventHandler(this.mDisplay);
+                    deh.RepairAttachments(sym, el);     // value symbols to the new path
+                    deh.FixupCompositeSymbol(sym, el);  // and the values inside a composite
 
                     // refresh the name and description labels of the element symbol
                     ArrayList labels = AFUtilities.FindElementLabelSymbol(sym);

@@ -161,9 +161,17 @@ namespace SvgConverter
             return symbols;
         }
 
-        /// <summary>The symbol of the shape e; its numbers are read before the symbol is added, so a bad one adds nothing.</summary>
         private static Symbol Shape(Display display, XmlElement e, int type)
         {
+            Symbol s = display.Symbols.Add((pbSYMBOLTYPE)type, null);
+            if (s == null)
+            {
+                return null;
+            }
+            if (s is PBSymLib.IDualText)
+            {
+                ((PBSymLib.IDualText)s).Contents = e.InnerText;
+            }
             double x, y, w, h;
             switch (e.LocalName)
             {
@@ -192,34 +200,21 @@ namespace SvgConverter
                     h = ys.Max() - y;
                     break;
                 default:
-                    w = e.HasAttribute("width") ? Num(e, "width") : double.NaN;
-                    h = e.HasAttribute("height") ? Num(e, "height") : double.NaN;
+                    w = e.HasAttribute("width") ? Num(e, "width") : s.Width;
+                    h = e.HasAttribute("height") ? Num(e, "height") : s.Height;
                     x = Num(e, "x");
-                    y = Num(e, "y");
+                    y = e.LocalName == "text" ? Num(e, "y") - h : Num(e, "y");
                     break;
             }
-            string fill = e.GetAttribute("fill");
-            int? rgb = fill.Length == 7 && fill[0] == '#' ? int.Parse(fill.Substring(1), NumberStyles.HexNumber) : (int?)null;
-            int? tbHandle = e.HasAttribute("data-tb-handle") ? int.Parse(e.GetAttribute("data-tb-handle"), CultureInfo.InvariantCulture) : (int?)null;
-            Symbol s = display.Symbols.Add((pbSYMBOLTYPE)type, null);
-            if (s == null)
-            {
-                return null;
-            }
-            if (s is PBSymLib.IDualText)
-            {
-                ((PBSymLib.IDualText)s).Contents = e.InnerText;
-            }
-            w = double.IsNaN(w) ? s.Width : w;
-            h = double.IsNaN(h) ? s.Height : h;
-            y = e.LocalName == "text" ? y - h : y;
             s.Left = (int)Math.Round(x);
             s.Top = -(int)Math.Round(y);
             s.Width = (int)Math.Round(w);
             s.Height = (int)Math.Round(h);
-            if (rgb.HasValue)
+            string fill = e.GetAttribute("fill");
+            if (fill.Length == 7 && fill[0] == '#')
             {
-                s.FillColor = (rgb.Value >> 16) | (rgb.Value & 0xff00) | ((rgb.Value & 0xff) << 16);
+                int rgb = int.Parse(fill.Substring(1), NumberStyles.HexNumber);
+                s.FillColor = (rgb >> 16) | (rgb & 0xff00) | ((rgb & 0xff) << 16);
             }
             foreach (string tag in e.GetAttribute("data-tag").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -236,9 +231,9 @@ namespace SvgConverter
                     ((PBSymLib.Bar)s).SetTagName(tag);
                 }
             }
-            if (s is IDualToolBox && tbHandle.HasValue)
+            if (s is IDualToolBox && e.HasAttribute("data-tb-handle"))
             {
-                ((IDualToolBox)s).TBHandle = tbHandle.Value;
+                ((IDualToolBox)s).TBHandle = int.Parse(e.GetAttribute("data-tb-handle"), CultureInfo.InvariantCulture);
             }
             return s;
         }
