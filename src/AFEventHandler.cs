@@ -253,6 +253,7 @@ namespace OSIsoft.AFModeler
             foreach (object o in symbolsToRemove)
             {
                 mSymbols.Remove(o);
+                MyMarshalRelease.ComRelease(o as PBObjLib.Symbol);
             }
         }
         internal bool IgnoreEvents

@@ -1979,7 +1979,7 @@ namespace OSIsoft.AFModeler
                                 if (aDatabase.Equals(oldDatabase, StringComparison.OrdinalIgnoreCase))
                                 {
                                     aDatabase = newDatabase;
-                                    if ((astr.Length >= 2) && (astr[2].Equals(oldModel, StringComparison.OrdinalIgnoreCase)))
+                                    if ((astr.Length > 2) && (astr[2].Equals(oldModel, StringComparison.OrdinalIgnoreCase)))
                                     {
                                         astr[2] = newModel;
                                     }
@@ -2283,11 +2283,13 @@ namespace OSIsoft.AFModeler
                 {
                     bIsAFButton = true;
                 }
+                MyMarshalRelease.ComRelease(pbNamedValue);
             }
             catch (Exception) // SystemExceptions.ICoreInvalidArgument
             {
                 // continue
             }
+            MyMarshalRelease.ComRelease(pbNamedValues);
             return (bIsAFButton);
         }
         internal static bool ElementLabelSymbolExist(Symbol symbol, bool bName)
@@ -2600,6 +2602,22 @@ namespace OSIsoft.AFModeler
             if (symMaster == null)
             {
                 symMaster = symbol.AttachedToConnector;
+                if (symMaster != null)
+                {
+                    PBObjLib.Attachments attachments = ((PBObjLib.IDualConnector)symMaster).Attachments;
+                    for (int i = 1; (i <= attachments.Count) && (iAttachmentIndex < 0); i++)
+                    {
+                        PBObjLib.IDualAttachment attachment = attachments.Item(i);
+                        Symbol symAttached = attachment.Symbol;
+                        if (symAttached.Name == symbol.Name)
+                        {
+                            iAttachmentIndex = i;
+                        }
+                        MyMarshalRelease.ComRelease(symAttached);
+                        MyMarshalRelease.ComRelease(attachment);
+                    }
+                    MyMarshalRelease.ComRelease(attachments);
+                }
             }
             return (symMaster);
         }
@@ -2687,7 +2705,7 @@ namespace OSIsoft.AFModeler
 
                 // next handle the symbol name case - display might have been edited
                 symbol = AFUtilities.FindSymbolByName(disp, strSymbol, null);
-                if (symbol != null)
+                if ((symbol != null) && (symbol != lastSymbol))
                 {
                     symResult = symbol;
                     return (symResult);
@@ -4012,6 +4030,7 @@ namespace OSIsoft.AFModeler
                 return;
             }
             bool bOldIgnoreEvents = connect.IgnoreEvents;
+            connect.SetIgnoreEvents(true);
             PBObjLib.ConnectionPoints connectionPoints = null;
             PBObjLib.Symbols symbols = null;
             try

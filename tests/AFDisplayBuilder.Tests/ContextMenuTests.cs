@@ -62,6 +62,8 @@ namespace AFDisplayBuilder.Tests
                 string name = old.Name;
                 float left = old.Left, top = old.Top, width = old.Width;
                 bool shown = false;
+                IDualConnector line = (IDualConnector)host.Display.Symbols.Add((pbSYMBOLTYPE)27, null);
+                line.Attachments.Add(old, 50, pbAttachmentPosition.pbluDefaultSymAttachmentPosition);
                 host.Display.Select(old);
                 using (new Modal(Modal.Do(f => { shown = Modal.Control<RadioButton>(f, "rectangleRadioButton").Checked; Modal.Control<RadioButton>(f, "ellipseRadioButton").Checked = true; }, "OK")))
                 {
@@ -72,6 +74,7 @@ namespace AFDisplayBuilder.Tests
                 Assert.Equal($"{name} 3 {left} {top} {width}", $"{now.Name} {now.Type} {now.Left} {now.Top} {now.Width}");
                 Assert.Equal(name, host.Display.Symbols.Item(name).Name);
                 Assert.Contains(All(host), s => s.AttachedToSymbol == now && s.NamedValues.Item("ElementLabel") != null);
+                Assert.Same(line, now.AttachedToConnector);
             }
         }
 

@@ -626,6 +626,7 @@ namespace OSIsoft.AFModeler
                                     bool ignoreAsserts = Connect.m_bIgnoreAsserts;
                                 }
                             }
+                            MyMarshalRelease.ComRelease(display);
                         }
                     } // for i
                 }
@@ -918,6 +919,7 @@ namespace OSIsoft.AFModeler
                     catch (Exception)
                     {
                     }
+                    MyMarshalRelease.ComRelease(symbol);
                 } // for i
             }
             catch (Exception)

@@ -318,6 +318,10 @@ namespace OSIsoft.AFModeler
                                         MyMarshalRelease.ComRelease(symPtr);
                                     }
                                 }
+                                else
+                                {
+                                    MyMarshalRelease.ComRelease(symPtr);
+                                }
                                 if (iSelected > 1)
                                 {
                                     break;
@@ -350,6 +354,7 @@ namespace OSIsoft.AFModeler
                         IgnoreElementEvents = true;
                         AFElement promoteToTemplate = null;
                         Symbol maybeExistingSymbol = AFUtilities.FindSymbol(PBDisplay, element);
+                        MyMarshalRelease.ComRelease(maybeExistingSymbol);
                         promoteToTemplate = element;
                         CancelDefault = true;
 
@@ -3459,7 +3464,6 @@ namespace OSIsoft.AFModeler
                             if (foundSym.Type == (int)pbSYMBOLTYPE.pbSymbolTextField)
                             {
                                 string name = foundSym.Name;
-                                MyMarshalRelease.ComRelease(foundSym);
                                 attachList.Add(name);
                             }
                             MyMarshalRelease.ComRelease(foundSym);
@@ -3479,7 +3483,6 @@ namespace OSIsoft.AFModeler
                             if (foundSym.Type == (int)pbSYMBOLTYPE.pbSymbolTextField)
                             {
                                 string name = foundSym.Name;
-                                MyMarshalRelease.ComRelease(foundSym);
                                 attachList.Add(name);
                             }
                             MyMarshalRelease.ComRelease(foundSym);
@@ -3662,7 +3665,7 @@ namespace OSIsoft.AFModeler
                                 if (parentSym != null)
                                 {
                                     element = GetElement(parentSym);
-                                    if (mConnect.PropertyView != null)
+                                    if ((element != null) && (mConnect.PropertyView != null))
                                     {
                                         mConnect.PropertyView.setObject(element.Attributes);
                                     }
@@ -3678,6 +3681,7 @@ namespace OSIsoft.AFModeler
                                     if (parentSym != null)
                                     {
                                         attribute = mConnect.Dataset.GetAttribute(parentSym);
+                                        MyMarshalRelease.ComRelease(parentSym);
                                     }
                                 }
                                 if (attribute != null)
