@@ -138,6 +138,7 @@ namespace OSIsoft.AFModeler {
             buttonEvents.Clear();
             ResetMenus();
             DisposeDisplayHandlers();
+            CleanupRemovedDisplayHandlers();
             MyMarshalRelease.ComRelease(mLastSymbolFound);
             mLastSymbolFound = null;
             mLastSymbolFoundObject = null;

@@ -376,8 +376,10 @@ namespace OSIsoft.AFModeler
 			{
 				try 
 				{
-					iReleaseValue	= System.Runtime.InteropServices.Marshal.ReleaseComObject(dockedWindow);
-				
+					if (mbReleaseObject)
+					{
+						iReleaseValue	= System.Runtime.InteropServices.Marshal.ReleaseComObject(dockedWindow);
+					}
 				}
 				catch (Exception) 
 				{
@@ -845,6 +847,7 @@ namespace OSIsoft.AFModeler
 
 		public MyRectangle(MyRectangle rect)
 		{
+			bInitialized		= rect.bInitialized;
 			m_iLeft				= rect.m_iLeft;
 			m_iTop				= rect.m_iTop;
 			m_iRight			= rect.m_iRight;
@@ -866,8 +869,8 @@ namespace OSIsoft.AFModeler
 				return false;
 			}
 
-			MyRectangle	rect1	= inRect1;
-			MyRectangle	rect2	= inRect2;
+			MyRectangle	rect1	= new MyRectangle(inRect1);
+			MyRectangle	rect2	= new MyRectangle(inRect2);
 
 			rect1.Normalize();
 			rect2.Normalize();
@@ -882,8 +885,8 @@ namespace OSIsoft.AFModeler
 				return false;
 			}
 
-			MyRectangle	rect1	= inRect1;
-			MyRectangle	rect2	= inRect2;
+			MyRectangle	rect1	= new MyRectangle(inRect1);
+			MyRectangle	rect2	= new MyRectangle(inRect2);
 
 			rect1.Normalize();
 			rect2.Normalize();
@@ -898,8 +901,8 @@ namespace OSIsoft.AFModeler
 				return false;
 			}
 
-			MyRectangle	rect1	= inRect1;
-			MyRectangle	rect2	= inRect2;
+			MyRectangle	rect1	= new MyRectangle(inRect1);
+			MyRectangle	rect2	= new MyRectangle(inRect2);
 
 			rect1.Normalize();
 			rect2.Normalize();
@@ -914,8 +917,8 @@ namespace OSIsoft.AFModeler
 				return false;
 			}
 
-			MyRectangle	rect1	= inRect1;
-			MyRectangle	rect2	= inRect2;
+			MyRectangle	rect1	= new MyRectangle(inRect1);
+			MyRectangle	rect2	= new MyRectangle(inRect2);
 
 			rect1.Normalize();
 			rect2.Normalize();
@@ -939,8 +942,8 @@ namespace OSIsoft.AFModeler
 			}
 			else
 			{
-				MyRectangle	rect1	= inRect1;
-				MyRectangle	rect2	= inRect2;
+				MyRectangle	rect1	= new MyRectangle(inRect1);
+				MyRectangle	rect2	= new MyRectangle(inRect2);
 
 				rect1.Normalize();
 				rect2.Normalize();

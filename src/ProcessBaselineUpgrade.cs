@@ -221,7 +221,11 @@ namespace OSIsoft.AFModeler
                 {
                     newTag = xydef.Tags.Add(this.UpgradeTagName(tInfo.TagName) ?? tInfo.TagName, tInfo.IsXTag);
                 }
-                catch {}
+                catch
+                {
+                    // keep the tag as it was rather than lose it
+                    try { newTag = xydef.Tags.Add(tInfo.TagName, tInfo.IsXTag); } catch {}
+                }
 
                 if (null == newTag)
                     continue;
@@ -316,6 +320,7 @@ namespace OSIsoft.AFModeler
                         if (null != tag)
                         {
                             SQCDef.ChartTag = tag;
+                            bUpgraded = true;
                         }
                     }
                     catch (System.Runtime.InteropServices.COMException) { }
@@ -401,9 +406,9 @@ namespace OSIsoft.AFModeler
                     try
                     {
                         ms.SetPtTagName(tag);
+                        bUpgraded = true;
                     }
                     catch (System.Runtime.InteropServices.COMException) { }
-                    bUpgraded = true;
                 }
             }
 

@@ -316,15 +316,21 @@ namespace OSIsoft.AFModeler
                     AFDatabase afdb = dbs[j];
                     if (afdb != null)
                     {
-                      if (HelperClass.CheckedOut(afdb))
+                      try
                       {
-                        DialogResult result = MessageBox.Show(rm.GetString("COMMIT_CHANGES_DATABASE"), rm.GetString("COMMIT_CHANGES_CAPTION"), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        if (result == DialogResult.OK || result == DialogResult.Yes)
+                        if (HelperClass.CheckedOut(afdb))
                         {
-                          afdb.CheckIn();
+                          DialogResult result = MessageBox.Show(rm.GetString("COMMIT_CHANGES_DATABASE"), rm.GetString("COMMIT_CHANGES_CAPTION"), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                          if (result == DialogResult.OK || result == DialogResult.Yes)
+                          {
+                            afdb.CheckIn();
+                          }
                         }
+                        afdb.UndoCheckOut(false);
                       }
-                      afdb.UndoCheckOut(false);
+                      catch
+                      {
+                      }
                     }
                   }
                 }
@@ -1458,6 +1464,7 @@ namespace OSIsoft.AFModeler
           if (sPath == null || sPath.IndexOf("svg_addin.NET") < 0)
           {
             config.PrivateBinPath = Path.Combine(System.Windows.Forms.Application.StartupPath, "svg_addin.NET");
+            AppDomain.CurrentDomain.AppendPrivatePath(config.PrivateBinPath);
           }
           svgConverter = LoadSvgConverter();
         }
@@ -1490,6 +1497,7 @@ namespace OSIsoft.AFModeler
         {
           sAFSystem = connectSubKey.GetValue("PISystem") as string;
           sAFDatabase = connectSubKey.GetValue("AFDatabase") as string;
+          connectSubKey.Close();
         }
         else
         {
@@ -1513,6 +1521,7 @@ namespace OSIsoft.AFModeler
       {
         connectSubKey.SetValue("PISystem", sAFSystem);
         connectSubKey.SetValue("AFDatabase", sAFDatabase);
+        connectSubKey.Close();
       }
     }
 
@@ -1575,14 +1584,16 @@ namespace OSIsoft.AFModeler
       }
       try
       {
-        frmSelectDatabase frmSD = new frmSelectDatabase(mLastSystem, mLastDatabase);
-        if (frmSD.ShowDialog() == DialogResult.OK)
+        using (frmSelectDatabase frmSD = new frmSelectDatabase(mLastSystem, mLastDatabase))
         {
-          this.PISystem = frmSD.afSystem;
-          this.Database = frmSD.afDatabase;
-          //save the setting
-          SetLastLoggedInSystem(mLastSystem.Name, mLastDatabase.Name);
-          return true;
+          if (frmSD.ShowDialog() == DialogResult.OK)
+          {
+            this.PISystem = frmSD.afSystem;
+            this.Database = frmSD.afDatabase;
+            //save the setting
+            SetLastLoggedInSystem(mLastSystem.Name, mLastDatabase.Name);
+            return true;
+          }
         }
       }
       catch (Exception)
@@ -1779,7 +1790,7 @@ namespace OSIsoft.AFModeler
               }
             }
 
-            if (symTime != elementTime)
+            if (aElement != null && symTime != elementTime)
             {
               ReplaceSymbol(sym, aElement, deh);
               return true;

@@ -17,7 +17,7 @@ namespace OSIsoft.AFModeler {
       get {
         PITimeFormat timeFormat = new PITimeFormat();
 
-        timeFormat.InputString = DateTime.Now.ToString();
+        timeFormat.InputString = "*";
         return timeFormat.UTCSeconds;
       }
     }

@@ -23,14 +23,14 @@ namespace AFDisplayBuilder.Tests
         public DisplayClass Display;
         private bool mLoaded;
 
-        public AddinHost(string version = "3.7", bool load = true)
+        public AddinHost(string version = "3.7", bool load = true, Func<string, string> store = null)
         {
             string dir = Path.Combine(Path.GetTempPath(), "afdb-tests", Guid.NewGuid().ToString("N"));
             ConfigDir = Path.Combine(dir, "config");
             Directory.CreateDirectory(ConfigDir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigDir);
             StoreFile = Path.Combine(dir, "store.xml");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleStore.xml"), StoreFile);
+            File.WriteAllText(StoreFile, (store ?? (x => x))(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleStore.xml"))));
             Environment.SetEnvironmentVariable("AF_STORE_FILE", StoreFile);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\PISystem", false);
             App.Version = version;

@@ -75,5 +75,25 @@ namespace AFDisplayBuilder.Tests
                 Assert.Equal(checkedIn, File.ReadAllText(host.StoreFile).Contains("changed in ProcessBook"));
             }
         }
+
+        [Fact]
+        public void UnloadOffersTheNextDatabaseWhenOneCannotBeCheckedIn()
+        {
+            using (AddinHost host = new AddinHost(store: s => s.Replace("</PISystem>", "<Database Name='Lab'><Element Name='Bench' /></Database></PISystem>")))
+            {
+                AFElement reactor = host.Find<AFElement>(@"\\AFServer1\Plant\Unit 1\Reactor");
+                reactor.PISystem.Connect();
+                reactor.ExtendedProperties["Note"] = "changed in ProcessBook";
+                host.Find<AFElement>(@"\\AFServer1\Lab\Bench").ExtendedProperties["Note"] = "changed on the bench";
+                // another AF client has deleted the reactor meanwhile, so the Plant database cannot be checked in
+                File.WriteAllText(host.StoreFile, File.ReadAllText(host.StoreFile).Replace("990631F1-9F2E", "00000000-0000"));
+                using (Modal modal = new Modal(Modal.Button("Yes"), Modal.Button("Yes")))
+                {
+                    host.Unload();
+                    Assert.Equal(2, modal.Seen.Count);
+                }
+                Assert.Contains("changed on the bench", File.ReadAllText(host.StoreFile));
+            }
+        }
     }
 }

@@ -254,6 +254,20 @@ namespace AFDisplayBuilder.Tests
         }
 
         [Fact]
+        public void UpgradeSymbolsKeepsASymbolWhoseElementIsNoLongerInAF()
+        {
+            using (AddinHost host = Host())
+            {
+                DisplayClass d = host.Display;
+                Symbol orphan = d.Symbols.Add(pbSYMBOLTYPE.pbSymbolRectangle, null);
+                orphan.NamedValues.Add("AFElementName", Guid.NewGuid().ToString());
+                orphan.NamedValues.Add("ProcessBook.AFDisplayBuilder.UTCChanged", "1700000000.5");
+                host.Addin.UpgradeSymbols();
+                Assert.Same(orphan, d.Symbols.Item(orphan.Name));
+            }
+        }
+
+        [Fact]
         public void UpgradeSymbolsKeepsARebuiltSubElementAttachedToItsRebuiltParent()
         {
             using (AddinHost host = Host(null, "<Element Name='Skid' Template='Vessel'><Element Name='Booster' Template='Pump' /></Element>"))
