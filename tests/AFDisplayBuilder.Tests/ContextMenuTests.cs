@@ -53,8 +53,10 @@ namespace AFDisplayBuilder.Tests
             return string.Join(",", new[] { "AttributePosition", "LabelForAttributes", "ShowNameLabel", "ShowDescriptionLabel" }.Select(p => set.GetType().GetProperty(p).GetValue(set)));
         }
 
-        [Fact]
-        public void ChangeSymbolReplacesTheElementSymbolKeepingNameAttachmentsAndNamedValues()
+        [Theory]
+        [InlineData("ellipseRadioButton", 3)]
+        [InlineData("compositeRadioButton", 0)]
+        public void ChangeSymbolReplacesTheElementSymbolKeepingNameAttachmentsAndNamedValues(string radio, int type)
         {
             using (AddinHost host = new AddinHost())
             {
@@ -63,13 +65,13 @@ namespace AFDisplayBuilder.Tests
                 float left = old.Left, top = old.Top, width = old.Width;
                 bool shown = false;
                 host.Display.Select(old);
-                using (new Modal(Modal.Do(f => { shown = Modal.Control<RadioButton>(f, "rectangleRadioButton").Checked; Modal.Control<RadioButton>(f, "ellipseRadioButton").Checked = true; }, "OK")))
+                using (new Modal(Modal.Do(f => { shown = Modal.Control<RadioButton>(f, "rectangleRadioButton").Checked; Modal.Control<RadioButton>(f, radio).Checked = true; }, "OK")))
                 {
                     host.Click("CHANGE_SYMBOL_MENU_ITEM");
                 }
                 Assert.True(shown);
                 Symbol now = Of(host, Pump).Single();
-                Assert.Equal($"{name} 3 {left} {top} {width}", $"{now.Name} {now.Type} {now.Left} {now.Top} {now.Width}");
+                Assert.Equal($"{name} {type} {left} {top} {width}", $"{now.Name} {now.Type} {now.Left} {now.Top} {now.Width}");
                 Assert.Equal(name, host.Display.Symbols.Item(name).Name);
                 Assert.Contains(All(host), s => s.AttachedToSymbol == now && s.NamedValues.Item("ElementLabel") != null);
             }

@@ -135,6 +135,8 @@ namespace OSIsoft.AFModeler
 				{
 					components.Dispose();
 				}
+                if (anImage != null)
+                    anImage.Dispose();
 			}
 
             base.Dispose(disposing);
@@ -356,7 +358,13 @@ namespace OSIsoft.AFModeler
                         anImage = new System.Drawing.Bitmap(this.GetType(), "toolbox.bmp");
                         newSymType = PBObjLib.pbSYMBOLTYPE.pbSymbolTOOLBOX;
                         break;
+                    case "compositeRadioButton":
+                        anImage = new System.Drawing.Bitmap(this.GetType(), "composite.bmp");
+                        newSymType = PBObjLib.pbSYMBOLTYPE.pbSymbolCOMPOSITE;
+                        break;
                 }
+                if (pictureBox1.Image != null && pictureBox1.Image != anImage)
+                    pictureBox1.Image.Dispose();
                 pictureBox1.Image = anImage;
             }
             catch (Exception ex)

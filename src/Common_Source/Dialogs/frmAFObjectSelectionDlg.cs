@@ -553,8 +553,9 @@ namespace OSIsoft.AFModeler
 
                 mConnected = originalSelectedSystem != null && originalSelectedSystem.ConnectionInfo.IsConnected;
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "AF Display Builder Add-in");
             }
 
             return dr;

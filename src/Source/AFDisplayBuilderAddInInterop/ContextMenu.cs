@@ -182,6 +182,7 @@ namespace OSIsoft.AFModeler
                 Bitmap bmp = new Bitmap(GetType(), bitmap);
                 string path = Path.GetTempFileName();
                 bmp.Save(path);
+                bmp.Dispose();
                 button.LoadFace(path);
                 try { File.Delete(path); }
                 catch { }
@@ -333,6 +334,7 @@ namespace OSIsoft.AFModeler
             PBObjLib.SelectedSymbols symbols = null;
             PBObjLib.Symbol symbol = null;
             frmElementsDlg hifrmElementsDlg = null;
+            RegistryKey subkey = null;
             try
             {
                 if (disp == null)
@@ -368,7 +370,7 @@ namespace OSIsoft.AFModeler
                     hifrmElementsDlg.SetExcludedElementsList(dictExcludedElements);
                 }
                 string sKeyPath = UserSettings.PICommonRegPath + "\\AFDisplayBuilder\\frmElementsDlg";
-                RegistryKey subkey = Registry.CurrentUser.CreateSubKey(sKeyPath);
+                subkey = Registry.CurrentUser.CreateSubKey(sKeyPath);
                 hifrmElementsDlg.ShowUnassignedElementsOnly = HelperClass.GetBool(subkey, "ShowUnassignedElementsOnly", true);
                 hifrmElementsDlg.HideSubElements = HelperClass.GetBool(subkey, "HideSubElements", true);
                 if (hifrmElementsDlg.ShowDialog(mConnect.ResourceStr("CAPTION_ASSIGN_ELEMENT")) == DialogResult.OK)
@@ -413,6 +415,8 @@ namespace OSIsoft.AFModeler
             {
                 if(hifrmElementsDlg != null)
                     hifrmElementsDlg.Dispose();
+                if (subkey != null)
+                    subkey.Close();
                 MyMarshalRelease.ComRelease(symbol);
                 MyMarshalRelease.ComRelease(symbols);
             }
@@ -420,6 +424,7 @@ namespace OSIsoft.AFModeler
         private void ChangeSymbol()
         {
             PBObjLib.SelectedSymbols symbols = null;
+            bool fOld = mConnect.IgnoreEvents;
             try
             {
                 PBObjLib.Display disp = mConnect.ActiveDisplay;
@@ -464,7 +469,6 @@ namespace OSIsoft.AFModeler
                     PBObjLib.Symbol symbol = null;
                     if (oldSymbol.Type != (int)dialog.SymType)
                     {
-                        bool fOld = mConnect.IgnoreEvents;
                         mConnect.SetIgnoreEvents(true);
 
                         PBObjLib.Symbols syms = disp.Symbols;
@@ -491,6 +495,7 @@ namespace OSIsoft.AFModeler
             }
             finally
             {
+                mConnect.SetIgnoreEvents(fOld);
                 MyMarshalRelease.ComRelease(symbols);
             }
         }
@@ -540,6 +545,7 @@ namespace OSIsoft.AFModeler
             PBObjLib.Display disp = mConnect.ActiveDisplay;
             PBObjLib.SelectedSymbols symbols = null;
             frmAddAttributeValue dlg = null;
+            RegistryKey subkey = null;
             try
             {
                 if (disp == null)
@@ -563,7 +569,7 @@ namespace OSIsoft.AFModeler
                 if (deh == null) return;
 
                 string sKeyPath = UserSettings.PICommonRegPath + "\\AFDisplayBuilder\\frmAddAttributeValue";
-                RegistryKey subkey = Registry.CurrentUser.CreateSubKey(sKeyPath);
+                subkey = Registry.CurrentUser.CreateSubKey(sKeyPath);
                 bool attributeChecked = HelperClass.GetBool(subkey, "AttributeChecked", true);
                 bool attributeNameLabel = HelperClass.GetBool(subkey, "AttributeNameLabel", false);
                 bool nameChecked = HelperClass.GetBool(subkey, "NameLabelChecked", false);
@@ -672,14 +678,17 @@ namespace OSIsoft.AFModeler
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                AFUtilities.ShowErrorMessage(e, mConnect);
             }
             finally
             {
                 if (dlg != null)
                     dlg.Dispose();
                 dlg = null;
+                if (subkey != null)
+                    subkey.Close();
                 MyMarshalRelease.ComRelease(symbols);
                 Cursor.Current = System.Windows.Forms.Cursors.Default;
                 mConnect.AppSet.RestoreAttributePosition();
@@ -698,6 +707,7 @@ namespace OSIsoft.AFModeler
             PBObjLib.Symbol oldSym = null;
             PBObjLib.Display disp = null;
             DisplayEventHandler deh = null;
+            RegistryKey subkey = null;
             try
             {
                 disp = mConnect.ActiveDisplay;
@@ -724,7 +734,7 @@ namespace OSIsoft.AFModeler
                 aFSelectionDlg = new frmAFObjectSelectionDlg(id);           //             !DISPOSE!
                 aFSelectionDlg.ShowReSyncTemplateCheckBox = true;
                 string sKeyPath = UserSettings.PICommonRegPath + "\\AFDisplayBuilder\\frmAFObjectSelectionDlg";
-                RegistryKey subkey = Registry.CurrentUser.CreateSubKey(sKeyPath);
+                subkey = Registry.CurrentUser.CreateSubKey(sKeyPath);
                 aFSelectionDlg.ReSyncTemplateCheckBox = HelperClass.GetBool(subkey, 
                     "ReSyncTemplateCheckBox", true);
 
@@ -795,7 +805,7 @@ namespace OSIsoft.AFModeler
                         extendedProperties["ProcessBook.AFDisplayBuilder.UTCChanged"] = dCurrentTime;
                     }
                     (afObject as IAFTransactable).CheckIn();
-                    if (id == AFIdentity.Element)
+                    if (id == AFIdentity.Element && deh != null)
                         deh.UpdateElementNamedValues(oldSym, afObject as AFElement, false);
 
                     if (aFSelectionDlg.ReSyncTemplateCheckBox == true)
@@ -879,7 +889,6 @@ namespace OSIsoft.AFModeler
                 }
                 mConnect.SetIgnoreEvents(fOld);
                 mConnect.Refresh();
-                MyMarshalRelease.ComRelease(oldSym);
             }
             catch (System.Exception exx)
             {
@@ -891,6 +900,8 @@ namespace OSIsoft.AFModeler
                 mConnect.SetIgnoreEvents(fOld);
                 if (aFSelectionDlg != null)
                     aFSelectionDlg.Dispose();
+                if (subkey != null)
+                    subkey.Close();
                 if (deh != null)
                     deh.SelectSymbol(oldSym);
                 MyMarshalRelease.ComRelease(oldSym);
@@ -964,7 +975,13 @@ namespace OSIsoft.AFModeler
                         return;
                     }
                     else
+                    {
+                        if (AFUtilities.SymbolIsAnElement(oldSym))
+                            afObject = deh.GetElement(oldSym);
+                        else if (AFUtilities.IsAttributeSymbol(oldSym))
+                            afObject = mConnect.Dataset.GetAttribute(oldSym);
                         mConnect.ShowProperties(afObject, element);
+                    }
                     return;
                 }
             }

@@ -257,7 +257,10 @@ namespace OSIsoft.AFModeler
 				// Pass modified AFNamedCollection to PropertyControl.
 				PropertyControl.afObject = modifiedList; 
 			}
-			catch (Exception) { }
+			catch (Exception e)
+			{
+				MessageBox.Show("setObject:" + e.ToString(), Resources.TITLE_AF_MODELER_ADDIN);
+			}
 		}
 
         /// <summary>
@@ -287,7 +290,10 @@ namespace OSIsoft.AFModeler
                 // Pass modified AFNamedCollection to PropertyControl.
                 PropertyControl.afObject = modifiedList;
             }
-            catch { }
+            catch (Exception e)
+            {
+                MessageBox.Show("setObject:" + e.ToString(), Resources.TITLE_AF_MODELER_ADDIN);
+            }
 
         }
 
