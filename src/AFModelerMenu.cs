@@ -336,7 +336,7 @@ namespace OSIsoft.AFModeler {
                                 }
                                 mLastSymbolFoundObject = objFound;
                             } else if (elementSearchDialog.Elements.Count > 1) {
-                                bool symbolsFound = true;
+                                bool noSymbolsFound = true;
                                 DisplayEventHandler displayHandler = mConnect.FindDisplayEventHandler(disp);
                                 if (displayHandler != null) {
                                     Hashtable elementsFound = new System.Collections.Hashtable();
@@ -354,14 +354,14 @@ namespace OSIsoft.AFModeler {
                                                 AFElement symbolEle = displayHandler.GetElement(symbol);
                                                 if (symbolEle != null && elementsFound.Contains(symbolEle)) {
                                                     symbol.Selected = true;
-                                                    symbolsFound = false;
+                                                    noSymbolsFound = false;
                                                 }
                                                 MyMarshalRelease.ComRelease(symbol);
                                             }
                                         }
                                     }
                                 }
-                                if (symbolsFound) {
+                                if (noSymbolsFound) {
                                     System.Windows.Forms.MessageBox.Show(mConnect.ResourceStr("MSG_UNABLE_TO_LOCATE_OBJECTS_IN_THE_DISPLAY"),
                                         "AF Display Builder Add-in");
                                     return;
@@ -445,7 +445,7 @@ namespace OSIsoft.AFModeler {
                                 }
                                 mLastSymbolFoundObject = objFound;
                             } else if (attributeSearchDialog.Attributes.Count > 1) {
-                                bool symbolsFound = true;
+                                bool noSymbolsFound = true;
                                 DisplayEventHandler displayHandler = mConnect.FindDisplayEventHandler(disp);
                                 if (displayHandler != null) {
                                     Hashtable elementsFound = new System.Collections.Hashtable();
@@ -467,7 +467,7 @@ namespace OSIsoft.AFModeler {
                                                         AFAttribute symbolAttr = attrList[j] as AFAttribute;
                                                         if (symbolAttr != null && elementsFound.Contains(symbolAttr)) {
                                                             symbol.Selected = true;
-                                                            symbolsFound = false;
+                                                            noSymbolsFound = false;
                                                             break;
                                                         }
                                                     }
@@ -477,7 +477,7 @@ namespace OSIsoft.AFModeler {
                                         }
                                     }
                                 }
-                                if (symbolsFound) {
+                                if (noSymbolsFound) {
                                     System.Windows.Forms.MessageBox.Show(mConnect.ResourceStr("MSG_UNABLE_TO_LOCATE_OBJECTS_IN_THE_DISPLAY"),
                                         "AF Display Builder Add-in");
                                     return;
