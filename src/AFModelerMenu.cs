@@ -448,11 +448,11 @@ namespace OSIsoft.AFModeler {
                                 bool noSymbolsFound = true;
                                 DisplayEventHandler displayHandler = mConnect.FindDisplayEventHandler(disp);
                                 if (displayHandler != null) {
-                                    Hashtable elementsFound = new System.Collections.Hashtable();
+                                    Hashtable attributesFound = new System.Collections.Hashtable();
                                     for (int ii = 0; ii < attributeSearchDialog.Attributes.Count; ii++) {
                                         AFAttribute attr = (AFAttribute)attributeSearchDialog.Attributes[ii];
                                         if (attr != null) {
-                                            elementsFound.Add(attr, null);
+                                            attributesFound.Add(attr, null);
                                         }
                                     }
                                     pbSymbols = disp.Symbols;
@@ -465,7 +465,7 @@ namespace OSIsoft.AFModeler {
                                                 if (attrList != null) {
                                                     for (int j = 0; j < attrList.Count; j++) {
                                                         AFAttribute symbolAttr = attrList[j] as AFAttribute;
-                                                        if (symbolAttr != null && elementsFound.Contains(symbolAttr)) {
+                                                        if (symbolAttr != null && attributesFound.Contains(symbolAttr)) {
                                                             symbol.Selected = true;
                                                             noSymbolsFound = false;
                                                             break;
