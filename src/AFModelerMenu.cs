@@ -533,11 +533,11 @@ namespace OSIsoft.AFModeler {
         /// Called when a menu button is clicked in our Add-In AFDiagram menu's.
         /// We handle this event to perform the menu item's function.
         /// </summary>
-        private void Click(PBCommandBarButton commandBarButton, ref bool b) {
+        private void Click(PBCommandBarButton commandBarButton, ref bool cancelDefault) {
             try {
                 CleanupRemovedDisplayHandlers();
 
-                b = true;
+                cancelDefault = true;
 
                 // AFDiagram "AF" menu buttons.
                 // Refresh the database after the user confirms.
