@@ -791,11 +791,11 @@ namespace OSIsoft.AFModeler {
                     if (systems != null) {
                         string sdkVersion = systems.Version;
                         if (!string.IsNullOrEmpty(sdkVersion)) {
-                            int i = sdkVersion.IndexOf('.');
-                            if (i >= 0) {
-                                string sFirstVersion = sdkVersion.Substring(0, i);
-                                int i1 = int.Parse(sFirstVersion);
-                                if (i1 >= 2) {
+                            int dotIndex = sdkVersion.IndexOf('.');
+                            if (dotIndex >= 0) {
+                                string sFirstVersion = sdkVersion.Substring(0, dotIndex);
+                                int majorVersion = int.Parse(sFirstVersion);
+                                if (majorVersion >= 2) {
                                     mCompatibilityVersion = true;
                                 }
                             }
