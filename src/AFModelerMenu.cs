@@ -771,7 +771,7 @@ namespace OSIsoft.AFModeler {
                 cbcBefore = UpdateMenuItem(cmdBarControls, "EDIT_FIND_NEXT_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindNext);
 
                 // FIND ATTRIBUTES
-                cbcBefore = UpdateMenuItem(cmdBarControls, "FIND_ATTRIBUTE_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindNext);
+                cbcBefore = UpdateMenuItem(cmdBarControls, "FIND_ATTRIBUTE_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindAttribute);
 
                 // FIND ELEMENTS
                 cbcBefore = UpdateMenuItem(cmdBarControls, "FIND_ELEMENT_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindElement);
