@@ -268,7 +268,7 @@ namespace OSIsoft.AFModeler {
         /// </summary>
         private void EstablishEvent(PBCommandBarButton cbc) {
             try {
-                ECommandBarButtonEvents_Event objEvent = (ECommandBarButtonEvents_Event)cbc;
+                ECommandBarButtonEvents_Event objEvent = cbc;
                 objEvent.Click += eventHandler;
                 buttonEvents.Add(objEvent);
             } catch (System.Exception ex) {
@@ -325,7 +325,7 @@ namespace OSIsoft.AFModeler {
                                 pbSelectedSymbols.RemoveAll();
                             }
                             if (elementSearchDialog.Elements.Count == 1) {
-                                AFObject objFound = (AFObject)elementSearchDialog.Elements[0];
+                                AFObject objFound = elementSearchDialog.Elements[0];
                                 bool bFirstMatch = false;
                                 mLastSymbolFound = mConnect.FindAndSelectObject(objFound, null, out bFirstMatch);
                                 if (mLastSymbolFound == null) {
@@ -341,7 +341,7 @@ namespace OSIsoft.AFModeler {
                                 if (displayHandler != null) {
                                     Hashtable elementsFound = new System.Collections.Hashtable();
                                     for (int ii = 0; ii < elementSearchDialog.Elements.Count; ii++) {
-                                        AFElement ele = (AFElement)elementSearchDialog.Elements[ii];
+                                        AFElement ele = elementSearchDialog.Elements[ii];
                                         if (ele != null) {
                                             elementsFound.Add(ele, null);
                                         }
@@ -433,7 +433,7 @@ namespace OSIsoft.AFModeler {
                                 pbSelectedSymbols.RemoveAll();
                             }
                             if (attributeSearchDialog.Attributes.Count == 1) {
-                                AFObject objFound = (AFObject)attributeSearchDialog.Attributes[0];
+                                AFObject objFound = attributeSearchDialog.Attributes[0];
                                 bool bFirstMatch = false;
                                 mLastSymbolFound = mConnect.FindAndSelectObject(objFound, null, out bFirstMatch);
                                 if (mLastSymbolFound == null) {
@@ -450,7 +450,7 @@ namespace OSIsoft.AFModeler {
                                 if (displayHandler != null) {
                                     Hashtable attributesFound = new System.Collections.Hashtable();
                                     for (int ii = 0; ii < attributeSearchDialog.Attributes.Count; ii++) {
-                                        AFAttribute attr = (AFAttribute)attributeSearchDialog.Attributes[ii];
+                                        AFAttribute attr = attributeSearchDialog.Attributes[ii];
                                         if (attr != null) {
                                             attributesFound.Add(attr, null);
                                         }
@@ -670,7 +670,7 @@ namespace OSIsoft.AFModeler {
             // Scan through all the items in the popup, when found, call the reset method for the appropriate menu type
             PBCommandBarControls menuControls = menuPopup.Controls;
             for (int i = 1; i <= menuControls.Count; i++) {
-                PBCommandBarControl menuControl = (menuControls.Item(i) as PBCommandBarControl);
+                PBCommandBarControl menuControl = menuControls.Item(i);
                 if (menuControl != null) {
                     if (menuControl.Id == kMenuFileInsertId) {
                         ResetFileMenu(menuControls);
@@ -886,7 +886,7 @@ namespace OSIsoft.AFModeler {
             // Scan through all the items in the popup, when found, call UpdateMenu for the appropriate menu type
             PBCommandBarControls menuControls = menuPopup.Controls;
             for (int i = 1; i <= menuControls.Count; i++) {
-                PBCommandBarControl menuControl = (menuControls.Item(i) as PBCommandBarControl);
+                PBCommandBarControl menuControl = menuControls.Item(i);
                 if (menuControl != null) {
                     if (menuControl.Id == kMenuFileInsertId) {
                         UpdateFileMenu(menuControls, menuControl, bReadOnly);
