@@ -1730,7 +1730,7 @@ namespace OSIsoft.AFModeler
 
     internal bool UpgradeSymbol(PBObjLib.Symbol sym, bool recurse)
     {
-      if (sym.Type == 0 && recurse)
+      if (sym.Type == (int)ConstantsEnum.pbluComposite && recurse)
       {
         UpgradeSymbol(sym, false);    
       }
