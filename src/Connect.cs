@@ -868,7 +868,7 @@ namespace OSIsoft.AFModeler
       {
         throw new ObjectDisposedException(this.ToString());
       }
-      return AFOperations.ShowList((System.Windows.Forms.IWin32Window) null, "Title", obj, (object)null, string.Empty, (object)null, false, ref selection);
+      return AFOperations.ShowList(null, "Title", obj, null, string.Empty, null, false, ref selection);
     }
 
     internal void ShowElementView(bool bShow)
