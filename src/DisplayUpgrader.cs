@@ -303,12 +303,10 @@ namespace OSIsoft.AFModeler
             return bUpgraded;
         }
 
-        private bool UpgradeSQCSymbol(SQCSymbol.SQCSymbol sym)
+        private bool UpgradeSQCSymbol(SQCSymbol.SQCSymbol SQC)
         {
-            SQCSymbol.SQCSymbol SQC;
             bool bUpgraded = false;
 
-            SQC = sym;
             if (null != SQC)
             {
                 SQCSymbol.SQCSymbolDefinition SQCDef = SQC.GetDefinition();
@@ -363,12 +361,10 @@ namespace OSIsoft.AFModeler
             return bUpgraded;
         }
 
-        private bool UpgradeBatch(OSIsoft.ProcessBook.BatchView.BatchGroup sym)
+        private bool UpgradeBatch(OSIsoft.ProcessBook.BatchView.BatchGroup batchgrp)
         {
-            OSIsoft.ProcessBook.BatchView.BatchGroup batchgrp;
             bool bUpgraded = false;
 
-            batchgrp = sym;
             if (null != batchgrp)
             {
                 foreach (OSIsoft.ProcessBook.BatchView.BatchTrend BtwTrend in batchgrp.Trends)
