@@ -268,7 +268,7 @@ namespace OSIsoft.AFModeler {
         /// </summary>
         private void EstablishEvent(PBCommandBarButton cbc) {
             try {
-                ECommandBarButtonEvents_Event objEvent = (ECommandBarButtonEvents_Event)cbc;
+                ECommandBarButtonEvents_Event objEvent = cbc;
                 objEvent.Click += eventHandler;
                 buttonEvents.Add(objEvent);
             } catch (System.Exception ex) {
@@ -325,7 +325,7 @@ namespace OSIsoft.AFModeler {
                                 pbSelectedSymbols.RemoveAll();
                             }
                             if (elementSearchDialog.Elements.Count == 1) {
-                                AFObject objFound = (AFObject)elementSearchDialog.Elements[0];
+                                AFObject objFound = elementSearchDialog.Elements[0];
                                 bool bFirstMatch = false;
                                 mLastSymbolFound = mConnect.FindAndSelectObject(objFound, null, out bFirstMatch);
                                 if (mLastSymbolFound == null) {
@@ -336,12 +336,12 @@ namespace OSIsoft.AFModeler {
                                 }
                                 mLastSymbolFoundObject = objFound;
                             } else if (elementSearchDialog.Elements.Count > 1) {
-                                bool symbolsFound = true;
+                                bool noSymbolsFound = true;
                                 DisplayEventHandler displayHandler = mConnect.FindDisplayEventHandler(disp);
                                 if (displayHandler != null) {
                                     Hashtable elementsFound = new System.Collections.Hashtable();
                                     for (int ii = 0; ii < elementSearchDialog.Elements.Count; ii++) {
-                                        AFElement ele = (AFElement)elementSearchDialog.Elements[ii];
+                                        AFElement ele = elementSearchDialog.Elements[ii];
                                         if (ele != null) {
                                             elementsFound.Add(ele, null);
                                         }
@@ -354,14 +354,14 @@ namespace OSIsoft.AFModeler {
                                                 AFElement symbolEle = displayHandler.GetElement(symbol);
                                                 if (symbolEle != null && elementsFound.Contains(symbolEle)) {
                                                     symbol.Selected = true;
-                                                    symbolsFound = false;
+                                                    noSymbolsFound = false;
                                                 }
                                                 MyMarshalRelease.ComRelease(symbol);
                                             }
                                         }
                                     }
                                 }
-                                if (symbolsFound) {
+                                if (noSymbolsFound) {
                                     System.Windows.Forms.MessageBox.Show(mConnect.ResourceStr("MSG_UNABLE_TO_LOCATE_OBJECTS_IN_THE_DISPLAY"),
                                         "AF Display Builder Add-in");
                                     return;
@@ -433,7 +433,7 @@ namespace OSIsoft.AFModeler {
                                 pbSelectedSymbols.RemoveAll();
                             }
                             if (attributeSearchDialog.Attributes.Count == 1) {
-                                AFObject objFound = (AFObject)attributeSearchDialog.Attributes[0];
+                                AFObject objFound = attributeSearchDialog.Attributes[0];
                                 bool bFirstMatch = false;
                                 mLastSymbolFound = mConnect.FindAndSelectObject(objFound, null, out bFirstMatch);
                                 if (mLastSymbolFound == null) {
@@ -445,14 +445,14 @@ namespace OSIsoft.AFModeler {
                                 }
                                 mLastSymbolFoundObject = objFound;
                             } else if (attributeSearchDialog.Attributes.Count > 1) {
-                                bool symbolsFound = true;
+                                bool noSymbolsFound = true;
                                 DisplayEventHandler displayHandler = mConnect.FindDisplayEventHandler(disp);
                                 if (displayHandler != null) {
-                                    Hashtable elementsFound = new System.Collections.Hashtable();
+                                    Hashtable attributesFound = new System.Collections.Hashtable();
                                     for (int ii = 0; ii < attributeSearchDialog.Attributes.Count; ii++) {
-                                        AFAttribute attr = (AFAttribute)attributeSearchDialog.Attributes[ii];
+                                        AFAttribute attr = attributeSearchDialog.Attributes[ii];
                                         if (attr != null) {
-                                            elementsFound.Add(attr, null);
+                                            attributesFound.Add(attr, null);
                                         }
                                     }
                                     pbSymbols = disp.Symbols;
@@ -465,9 +465,9 @@ namespace OSIsoft.AFModeler {
                                                 if (attrList != null) {
                                                     for (int j = 0; j < attrList.Count; j++) {
                                                         AFAttribute symbolAttr = attrList[j] as AFAttribute;
-                                                        if (symbolAttr != null && elementsFound.Contains(symbolAttr)) {
+                                                        if (symbolAttr != null && attributesFound.Contains(symbolAttr)) {
                                                             symbol.Selected = true;
-                                                            symbolsFound = false;
+                                                            noSymbolsFound = false;
                                                             break;
                                                         }
                                                     }
@@ -477,7 +477,7 @@ namespace OSIsoft.AFModeler {
                                         }
                                     }
                                 }
-                                if (symbolsFound) {
+                                if (noSymbolsFound) {
                                     System.Windows.Forms.MessageBox.Show(mConnect.ResourceStr("MSG_UNABLE_TO_LOCATE_OBJECTS_IN_THE_DISPLAY"),
                                         "AF Display Builder Add-in");
                                     return;
@@ -533,11 +533,11 @@ namespace OSIsoft.AFModeler {
         /// Called when a menu button is clicked in our Add-In AFDiagram menu's.
         /// We handle this event to perform the menu item's function.
         /// </summary>
-        private void Click(PBCommandBarButton commandBarButton, ref bool b) {
+        private void Click(PBCommandBarButton commandBarButton, ref bool cancelDefault) {
             try {
                 CleanupRemovedDisplayHandlers();
 
-                b = true;
+                cancelDefault = true;
 
                 // AFDiagram "AF" menu buttons.
                 // Refresh the database after the user confirms.
@@ -670,7 +670,7 @@ namespace OSIsoft.AFModeler {
             // Scan through all the items in the popup, when found, call the reset method for the appropriate menu type
             PBCommandBarControls menuControls = menuPopup.Controls;
             for (int i = 1; i <= menuControls.Count; i++) {
-                PBCommandBarControl menuControl = (menuControls.Item(i) as PBCommandBarControl);
+                PBCommandBarControl menuControl = menuControls.Item(i);
                 if (menuControl != null) {
                     if (menuControl.Id == kMenuFileInsertId) {
                         ResetFileMenu(menuControls);
@@ -771,7 +771,7 @@ namespace OSIsoft.AFModeler {
                 cbcBefore = UpdateMenuItem(cmdBarControls, "EDIT_FIND_NEXT_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindNext);
 
                 // FIND ATTRIBUTES
-                cbcBefore = UpdateMenuItem(cmdBarControls, "FIND_ATTRIBUTE_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindNext);
+                cbcBefore = UpdateMenuItem(cmdBarControls, "FIND_ATTRIBUTE_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindAttribute);
 
                 // FIND ELEMENTS
                 cbcBefore = UpdateMenuItem(cmdBarControls, "FIND_ELEMENT_MENU_ITEM", cbcBefore, true, null, null, kiHelpFindElement);
@@ -791,11 +791,11 @@ namespace OSIsoft.AFModeler {
                     if (systems != null) {
                         string sdkVersion = systems.Version;
                         if (!string.IsNullOrEmpty(sdkVersion)) {
-                            int i = sdkVersion.IndexOf('.');
-                            if (i >= 0) {
-                                string sFirstVersion = sdkVersion.Substring(0, i);
-                                int i1 = int.Parse(sFirstVersion);
-                                if (i1 >= 2) {
+                            int dotIndex = sdkVersion.IndexOf('.');
+                            if (dotIndex >= 0) {
+                                string sFirstVersion = sdkVersion.Substring(0, dotIndex);
+                                int majorVersion = int.Parse(sFirstVersion);
+                                if (majorVersion >= 2) {
                                     mCompatibilityVersion = true;
                                 }
                             }
@@ -886,7 +886,7 @@ namespace OSIsoft.AFModeler {
             // Scan through all the items in the popup, when found, call UpdateMenu for the appropriate menu type
             PBCommandBarControls menuControls = menuPopup.Controls;
             for (int i = 1; i <= menuControls.Count; i++) {
-                PBCommandBarControl menuControl = (menuControls.Item(i) as PBCommandBarControl);
+                PBCommandBarControl menuControl = menuControls.Item(i);
                 if (menuControl != null) {
                     if (menuControl.Id == kMenuFileInsertId) {
                         UpdateFileMenu(menuControls, menuControl, bReadOnly);
