@@ -49,7 +49,7 @@ namespace OSIsoft.AFModeler
                     {
                         attributeTemplate = afObject as AFAttributeTemplate;
                         if (attributeTemplate != null)
-                            elementTemplate = attributeTemplate.ElementTemplate as AFElementTemplate;
+                            elementTemplate = attributeTemplate.ElementTemplate;
                         else
                             elementTemplate = afObject as AFElementTemplate;
                     }

@@ -496,7 +496,7 @@ namespace OSIsoft.AFModeler
 
                                 if (!AlreadyInConnected(element))
                                 {
-                                    AFBaseElement baseElement = element as AFBaseElement;
+                                    AFBaseElement baseElement = element;
 
                                     // Only output connected from outputs to inputs
 
@@ -565,7 +565,7 @@ namespace OSIsoft.AFModeler
 
                         if (!AlreadyInUndirected(element))
                         {
-                            AFBaseElement baseElement = element as AFBaseElement;
+                            AFBaseElement baseElement = element;
 
                             for (int iPortCount = 0; iPortCount < baseElement.Ports.Count; iPortCount++)
                             {

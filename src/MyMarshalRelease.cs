@@ -29,7 +29,7 @@ namespace OSIsoft.AFModeler
 			{
 				if (controls != null)
 				{
-					PBCommandBarControl controlToDelete	= (PBCommandBarControl) controls.Item(title);
+					PBCommandBarControl controlToDelete	= controls.Item(title);
 					if (controlToDelete != null)
 					{
 						controlToDelete.Delete();
