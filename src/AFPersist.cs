@@ -96,8 +96,7 @@ namespace OSIsoft.AFModeler
             persist = AFPersist.ReplaceSpaceDelimiters(persist);
 
             //Creates an object from its persist string.
-            object o = AF.AFGlobalRestorer.RestoreObject(persist, null);
-            return o;
+            return AF.AFGlobalRestorer.RestoreObject(persist, null);
         }
     }
 }

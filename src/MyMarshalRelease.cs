@@ -1023,13 +1023,11 @@ namespace OSIsoft.AFModeler
 			int				minY		= Math.Min(m_iTop,m_iBottom);
 			int				maxY		= Math.Max(m_iTop,m_iBottom);
 
-			System.Drawing.Rectangle		rect  = new System.Drawing.Rectangle(
+			return new System.Drawing.Rectangle(
 				minX,
 				minY,
 				maxX - minX,
 				maxY - minY);
-
-			return rect;
 		}
 
 		public int HorizontalCenter 
