@@ -596,12 +596,12 @@ namespace OSIsoft.AFModeler
 
             AFElement inElement = inConnections.m_element;
 
-            if (m_alreadBeenSeenPathElements.Contains(inElement))
+            if (m_alreadyBeenSeenPathElements.Contains(inElement))
             {
                 return 0;
             }
 
-            m_alreadBeenSeenPathElements[inElement] = 0;
+            m_alreadyBeenSeenPathElements[inElement] = 0;
 
             uint iTotalCount = 0;
 
@@ -622,7 +622,7 @@ namespace OSIsoft.AFModeler
 
                             if (connections != null)
                             {
-                                if (m_alreadBeenSeenPathElements.Contains(element))
+                                if (m_alreadyBeenSeenPathElements.Contains(element))
                                 {
                                     iTotalCount += connections.OutputPathCount;
                                 }
@@ -645,13 +645,13 @@ namespace OSIsoft.AFModeler
 
         private void CalculatePathCounts()
         {
-            m_alreadBeenSeenPathElements.Clear();
+            m_alreadyBeenSeenPathElements.Clear();
 
             foreach (DictionaryEntry dEntry in m_connectionPathsCount)
             {
                 AFElement inElement = dEntry.Key as AFElement;
 
-                if (inElement != null && !m_alreadBeenSeenPathElements.Contains(inElement))
+                if (inElement != null && !m_alreadyBeenSeenPathElements.Contains(inElement))
                 {
                     Connections connections = dEntry.Value as Connections;
 
@@ -1214,7 +1214,7 @@ namespace OSIsoft.AFModeler
 
         private HybridDictionary m_masterParents = new HybridDictionary();
 
-        private HybridDictionary m_alreadBeenSeenPathElements = new HybridDictionary();
+        private HybridDictionary m_alreadyBeenSeenPathElements = new HybridDictionary();
 
         private MyPerformance m_myPerf = new MyPerformance();
 
