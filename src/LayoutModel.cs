@@ -677,18 +677,18 @@ namespace OSIsoft.AFModeler
             return list;
         }
 
-        public static ArrayList Reverse(ArrayList dict)
+        public static ArrayList Reverse(ArrayList items)
         {
             ArrayList list = new ArrayList();
 
-            if (dict == null)
+            if (items == null)
             {
                 return list;
             }
 
-            for (int i = 0; i < dict.Count; i++)
+            for (int i = 0; i < items.Count; i++)
             {
-                list.Insert(0, dict[i]);
+                list.Insert(0, items[i]);
             }
 
             return list;
@@ -807,7 +807,7 @@ namespace OSIsoft.AFModeler
         {
             ArrayList array = new ArrayList();
 
-            myConnectionsCompare myConnections = null;
+            myConnectionsCompare comparer = null;
 
             foreach (DictionaryEntry dEntry in dictionary)
             {
@@ -821,9 +821,9 @@ namespace OSIsoft.AFModeler
                 }
             }
 
-            myConnections = new myConnectionsCompare();
+            comparer = new myConnectionsCompare();
 
-            array.Sort(myConnections);
+            array.Sort(comparer);
 
             return array;
         }
