@@ -923,9 +923,9 @@ namespace OSIsoft.AFModeler
 
                             if (!m_connectionPathsCount.Contains(sourceElement)) // Add Source as a valid input element
                             {
-                                Connections con1 = new Connections(sourceElement, Model);
+                                Connections sourceConnections = new Connections(sourceElement, Model);
 
-                                m_connectionPathsCount[sourceElement] = con1;
+                                m_connectionPathsCount[sourceElement] = sourceConnections;
                             }
                         }
                         else if (HelperClass.IsShip(destinationElement))
@@ -938,27 +938,27 @@ namespace OSIsoft.AFModeler
                         {
                             if (sourceElement != null)
                             {
-                                Connections con1 = new Connections(sourceElement, Model);
+                                Connections sourceConnections = new Connections(sourceElement, Model);
                                 
-                                if (0 == con1.m_inputs.Count)
+                                if (0 == sourceConnections.m_inputs.Count)
                                 {
-                                    if (0 == con1.m_outputs.Count)
+                                    if (0 == sourceConnections.m_outputs.Count)
                                     {
                                         m_noConnectionsElementPoints.Add(sourceElement);
                                     }
                                     else
                                     {
-                                        m_noInputElementPoints[sourceElement] = (con1);
+                                        m_noInputElementPoints[sourceElement] = (sourceConnections);
                                     }
                                 }
                                 else
                                 {
-                                    m_otherElementPoints[sourceElement] = (con1);
+                                    m_otherElementPoints[sourceElement] = (sourceConnections);
                                 }
 
                                 if (!m_connectionPathsCount.Contains(sourceElement))
                                 {
-                                    m_connectionPathsCount[sourceElement] = con1;
+                                    m_connectionPathsCount[sourceElement] = sourceConnections;
                                 }
 
                                 connections[sourceElement] = 0;
@@ -972,9 +972,9 @@ namespace OSIsoft.AFModeler
                                 {
                                     if (!m_connectionPathsCount.Contains(destinationElement))
                                     {
-                                        Connections con1 = new Connections(destinationElement, Model);
+                                        Connections destinationConnections = new Connections(destinationElement, Model);
 
-                                        m_connectionPathsCount[destinationElement] = con1;
+                                        m_connectionPathsCount[destinationElement] = destinationConnections;
                                     }
                                 }
                             }
