@@ -49,7 +49,7 @@ namespace OSIsoft.AFModeler
                     {
                         attributeTemplate = afObject as AFAttributeTemplate;
                         if (attributeTemplate != null)
-                            elementTemplate = attributeTemplate.ElementTemplate as AFElementTemplate;
+                            elementTemplate = attributeTemplate.ElementTemplate;
                         else
                             elementTemplate = afObject as AFElementTemplate;
                     }
@@ -96,8 +96,7 @@ namespace OSIsoft.AFModeler
             persist = AFPersist.ReplaceSpaceDelimiters(persist);
 
             //Creates an object from its persist string.
-            object o = AF.AFGlobalRestorer.RestoreObject(persist, null);
-            return o;
+            return AF.AFGlobalRestorer.RestoreObject(persist, null);
         }
     }
 }

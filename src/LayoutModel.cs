@@ -496,7 +496,7 @@ namespace OSIsoft.AFModeler
 
                                 if (!AlreadyInConnected(element))
                                 {
-                                    AFBaseElement baseElement = element as AFBaseElement;
+                                    AFBaseElement baseElement = element;
 
                                     // Only output connected from outputs to inputs
 
@@ -565,7 +565,7 @@ namespace OSIsoft.AFModeler
 
                         if (!AlreadyInUndirected(element))
                         {
-                            AFBaseElement baseElement = element as AFBaseElement;
+                            AFBaseElement baseElement = element;
 
                             for (int iPortCount = 0; iPortCount < baseElement.Ports.Count; iPortCount++)
                             {
@@ -596,12 +596,12 @@ namespace OSIsoft.AFModeler
 
             AFElement inElement = inConnections.m_element;
 
-            if (m_alreadBeenSeenPathElements.Contains(inElement))
+            if (m_alreadyBeenSeenPathElements.Contains(inElement))
             {
                 return 0;
             }
 
-            m_alreadBeenSeenPathElements[inElement] = 0;
+            m_alreadyBeenSeenPathElements[inElement] = 0;
 
             uint iTotalCount = 0;
 
@@ -622,7 +622,7 @@ namespace OSIsoft.AFModeler
 
                             if (connections != null)
                             {
-                                if (m_alreadBeenSeenPathElements.Contains(element))
+                                if (m_alreadyBeenSeenPathElements.Contains(element))
                                 {
                                     iTotalCount += connections.OutputPathCount;
                                 }
@@ -645,13 +645,13 @@ namespace OSIsoft.AFModeler
 
         private void CalculatePathCounts()
         {
-            m_alreadBeenSeenPathElements.Clear();
+            m_alreadyBeenSeenPathElements.Clear();
 
             foreach (DictionaryEntry dEntry in m_connectionPathsCount)
             {
                 AFElement inElement = dEntry.Key as AFElement;
 
-                if (inElement != null && !m_alreadBeenSeenPathElements.Contains(inElement))
+                if (inElement != null && !m_alreadyBeenSeenPathElements.Contains(inElement))
                 {
                     Connections connections = dEntry.Value as Connections;
 
@@ -677,18 +677,18 @@ namespace OSIsoft.AFModeler
             return list;
         }
 
-        public static ArrayList Reverse(ArrayList dict)
+        public static ArrayList Reverse(ArrayList items)
         {
             ArrayList list = new ArrayList();
 
-            if (dict == null)
+            if (items == null)
             {
                 return list;
             }
 
-            for (int i = 0; i < dict.Count; i++)
+            for (int i = 0; i < items.Count; i++)
             {
-                list.Insert(0, dict[i]);
+                list.Insert(0, items[i]);
             }
 
             return list;
@@ -807,7 +807,7 @@ namespace OSIsoft.AFModeler
         {
             ArrayList array = new ArrayList();
 
-            myConnectionsCompare myConnections = null;
+            myConnectionsCompare comparer = null;
 
             foreach (DictionaryEntry dEntry in dictionary)
             {
@@ -821,9 +821,9 @@ namespace OSIsoft.AFModeler
                 }
             }
 
-            myConnections = new myConnectionsCompare();
+            comparer = new myConnectionsCompare();
 
-            array.Sort(myConnections);
+            array.Sort(comparer);
 
             return array;
         }
@@ -923,9 +923,9 @@ namespace OSIsoft.AFModeler
 
                             if (!m_connectionPathsCount.Contains(sourceElement)) // Add Source as a valid input element
                             {
-                                Connections con1 = new Connections(sourceElement, Model);
+                                Connections sourceConnections = new Connections(sourceElement, Model);
 
-                                m_connectionPathsCount[sourceElement] = con1;
+                                m_connectionPathsCount[sourceElement] = sourceConnections;
                             }
                         }
                         else if (HelperClass.IsShip(destinationElement))
@@ -938,27 +938,27 @@ namespace OSIsoft.AFModeler
                         {
                             if (sourceElement != null)
                             {
-                                Connections con1 = new Connections(sourceElement, Model);
+                                Connections sourceConnections = new Connections(sourceElement, Model);
                                 
-                                if (0 == con1.m_inputs.Count)
+                                if (0 == sourceConnections.m_inputs.Count)
                                 {
-                                    if (0 == con1.m_outputs.Count)
+                                    if (0 == sourceConnections.m_outputs.Count)
                                     {
                                         m_noConnectionsElementPoints.Add(sourceElement);
                                     }
                                     else
                                     {
-                                        m_noInputElementPoints[sourceElement] = (con1);
+                                        m_noInputElementPoints[sourceElement] = (sourceConnections);
                                     }
                                 }
                                 else
                                 {
-                                    m_otherElementPoints[sourceElement] = (con1);
+                                    m_otherElementPoints[sourceElement] = (sourceConnections);
                                 }
 
                                 if (!m_connectionPathsCount.Contains(sourceElement))
                                 {
-                                    m_connectionPathsCount[sourceElement] = con1;
+                                    m_connectionPathsCount[sourceElement] = sourceConnections;
                                 }
 
                                 connections[sourceElement] = 0;
@@ -972,9 +972,9 @@ namespace OSIsoft.AFModeler
                                 {
                                     if (!m_connectionPathsCount.Contains(destinationElement))
                                     {
-                                        Connections con1 = new Connections(destinationElement, Model);
+                                        Connections destinationConnections = new Connections(destinationElement, Model);
 
-                                        m_connectionPathsCount[destinationElement] = con1;
+                                        m_connectionPathsCount[destinationElement] = destinationConnections;
                                     }
                                 }
                             }
@@ -1214,7 +1214,7 @@ namespace OSIsoft.AFModeler
 
         private HybridDictionary m_masterParents = new HybridDictionary();
 
-        private HybridDictionary m_alreadBeenSeenPathElements = new HybridDictionary();
+        private HybridDictionary m_alreadyBeenSeenPathElements = new HybridDictionary();
 
         private MyPerformance m_myPerf = new MyPerformance();
 
