@@ -185,7 +185,7 @@ namespace OSIsoft.AFModeler
             return;
         }
 
-        internal static void RemoveSymbolToLayer(Symbol symbol, LayerSymbols layerSymbols)
+        internal static void RemoveSymbolFromLayer(Symbol symbol, LayerSymbols layerSymbols)
         {
             if ((symbol == null) || (layerSymbols == null))
             {
@@ -213,7 +213,7 @@ namespace OSIsoft.AFModeler
                 return;
             }
             dictSymbolsAlreadyRemoved = new HybridDictionary();
-            RemoveSymbolToLayer(symbol, layerSymbols);
+            RemoveSymbolFromLayer(symbol, layerSymbols);
             dictSymbolsAlreadyRemoved[symbol] = null;
             RemoveLayerSymbolAttachments(layerSymbols, symbol, ref dictSymbolsAlreadyRemoved);
             if (dictSymbolsAlreadyRemoved.Contains(symbol))
@@ -2523,7 +2523,7 @@ namespace OSIsoft.AFModeler
             MyMarshalRelease.ComRelease(nvs);
         }
 
-        internal static bool SymbolNamedValueExists(Display disp, String namedValue)
+        internal static bool DisplayNamedValueExists(Display disp, String namedValue)
         {
             if ((disp == null) || (namedValue == null) || (namedValue.Length == 0))
             {
