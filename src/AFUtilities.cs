@@ -263,17 +263,17 @@ namespace OSIsoft.AFModeler
                 return (false);
             }
 
-            bool bifAnElement = false;
+            bool bIsAnElement = false;
 
             try
             {
-                bifAnElement = SymbolNamedValueExists(sym, "AFElementName");
+                bIsAnElement = SymbolNamedValueExists(sym, "AFElementName");
             }
             catch (Exception) // SystemExceptions.ICoreInvalidArgument
             {
                 // continue
             }
-            return bifAnElement;
+            return bIsAnElement;
         }
 
         internal static bool SymbolIsATransfer(Symbol sym)
@@ -2298,26 +2298,26 @@ namespace OSIsoft.AFModeler
             {
                 return false;
             }
-            bool bGo = false;
+            bool bFound = false;
             System.Collections.ArrayList arylabelSymbol = FindElementLabelSymbol(symbol);
             for (int i = 0; i < arylabelSymbol.Count; i++)
             {
                 Symbol labelSymbol = arylabelSymbol[i] as Symbol;
-                bGo = (bName && IsNameElementLabelSymbol(labelSymbol));
-                if (bGo)
+                bFound = (bName && IsNameElementLabelSymbol(labelSymbol));
+                if (bFound)
                 {
                     MyMarshalRelease.ComRelease(labelSymbol);
                     break;
                 }
-                bGo = (!bName && IsDescriptionElementLabelSymbol(labelSymbol));
-                if (bGo)
+                bFound = (!bName && IsDescriptionElementLabelSymbol(labelSymbol));
+                if (bFound)
                 {
                     MyMarshalRelease.ComRelease(labelSymbol);
                     break;
                 }
                 MyMarshalRelease.ComRelease(labelSymbol);
              }
-            return bGo;
+            return bFound;
         }
 
         internal static bool IsComposite(Symbol symbol)
@@ -3699,12 +3699,12 @@ namespace OSIsoft.AFModeler
 
                 if (leftToConnectionPoint != 0.0)
                 {
-                    float gap0 = (float)((fgWidth - rectCore.Width) / 2.0);
-                    float gap1 = (float)((fgHeight - rectCore.Height) / 2.0);
-                    RectangleF rectTop = new RectangleF(0.0f, 0.0f, fgWidth, gap1);
-                    RectangleF rectLeft = new RectangleF(0.0f, 0.0f, gap0, fgHeight);
-                    RectangleF rectBottom = new RectangleF(0.0f, (float)(rectCore.Bottom), fgWidth, gap1);
-                    RectangleF rectRight = new RectangleF((float)(rectCore.Right), 0.0f, gap0, fgHeight);
+                    float gapWidth = (float)((fgWidth - rectCore.Width) / 2.0);
+                    float gapHeight = (float)((fgHeight - rectCore.Height) / 2.0);
+                    RectangleF rectTop = new RectangleF(0.0f, 0.0f, fgWidth, gapHeight);
+                    RectangleF rectLeft = new RectangleF(0.0f, 0.0f, gapWidth, fgHeight);
+                    RectangleF rectBottom = new RectangleF(0.0f, (float)(rectCore.Bottom), fgWidth, gapHeight);
+                    RectangleF rectRight = new RectangleF((float)(rectCore.Right), 0.0f, gapWidth, fgHeight);
 
                     bool bInTop = rectTop.Contains(pointcp);
                     bool bInRight = rectRight.Contains(pointcp);
@@ -4037,7 +4037,7 @@ namespace OSIsoft.AFModeler
             {
                 symbols = display.Symbols;
                 connectionPoints = symbol.ConnectionPoints;
-                ArrayList arylconnectors = new ArrayList();
+                ArrayList aryConnectors = new ArrayList();
                 for (int i = 1; i <= connectionPoints.Count; i++)
                 {
                     PBObjLib.ConnectionPoint cp = connectionPoints.Item(i);
@@ -4051,7 +4051,7 @@ namespace OSIsoft.AFModeler
                                 PBObjLib.IDualConnector connector = connectors.Item(j);
                                 if ((connector != null) && (!SymbolIsAnElement(connector as Symbol)))
                                 {
-                                    arylconnectors.Add(connector.Name);                                                                        
+                                    aryConnectors.Add(connector.Name);                                                                        
                                 }
                             }
                             MyMarshalRelease.ComRelease(connectors);
@@ -4059,9 +4059,9 @@ namespace OSIsoft.AFModeler
                         }
                     }
                 }
-                for (int i = 0; i < arylconnectors.Count; i++)
+                for (int i = 0; i < aryConnectors.Count; i++)
                 {
-                    string strConnectorName = arylconnectors[i] as string;
+                    string strConnectorName = aryConnectors[i] as string;
                     if (!String.IsNullOrEmpty(strConnectorName))
                     {
                         symbols.Remove(strConnectorName);
