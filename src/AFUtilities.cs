@@ -866,8 +866,8 @@ namespace OSIsoft.AFModeler
             }
 
             int redInt = (int)(unattachedMeterColor.R);
-            int greenInt = (int)(unattachedMeterColor.G) * 0x0100;
-            int blueInt = (int)(unattachedMeterColor.B) * 0x010000;
+            int greenInt = unattachedMeterColor.G * 0x0100;
+            int blueInt = unattachedMeterColor.B * 0x010000;
 
             // symbol colors are stored as BGR
             int color = unattachedMeterColor.R + blueInt + greenInt;
@@ -1036,7 +1036,7 @@ namespace OSIsoft.AFModeler
             try
             {
                 AFUtilities.SetSymObjectValue(sym, afElt);
-                AFUtilities.UpdateOrAddNamedValue(sym, "AFElementName", ((AFBaseElement)afElt).UniqueID);
+                AFUtilities.UpdateOrAddNamedValue(sym, "AFElementName", afElt.UniqueID);
             }
             catch (Exception) // SystemExceptions.ICoreInvalidArgument
             {
@@ -3650,7 +3650,7 @@ namespace OSIsoft.AFModeler
                     String[] astr = strPortName.Split(aSepChars);
                     if (astr.Length == 2)
                     {
-                        strPortName = astr[0].ToString();
+                        strPortName = astr[0];
                     }
                 }
             }
@@ -3686,8 +3686,8 @@ namespace OSIsoft.AFModeler
             Symbol symbol = connectionPoint.Symbol;
             if (symbol != null)
             {
-                float fgWidth = (float)(Convert.ToSingle(symbol.Width)) + 1.0f;  // hack
-                float fgHeight = (float)(Convert.ToSingle(symbol.Height)) + 1.0f;  // hack
+                float fgWidth = Convert.ToSingle(symbol.Width) + 1.0f;  // hack
+                float fgHeight = Convert.ToSingle(symbol.Height) + 1.0f;  // hack
                 RectangleF rectCore = new RectangleF(((float)0.25) * fgWidth, ((float)0.25) * fgHeight, ((float)0.5) * fgWidth, ((float)0.5) * fgHeight);
                 PointF pointcp = AFUtilities.GetConnectionPointFPosition(connectionPoint); // relative to the the symbol left/top
 
@@ -3703,8 +3703,8 @@ namespace OSIsoft.AFModeler
                     float gapHeight = (float)((fgHeight - rectCore.Height) / 2.0);
                     RectangleF rectTop = new RectangleF(0.0f, 0.0f, fgWidth, gapHeight);
                     RectangleF rectLeft = new RectangleF(0.0f, 0.0f, gapWidth, fgHeight);
-                    RectangleF rectBottom = new RectangleF(0.0f, (float)(rectCore.Bottom), fgWidth, gapHeight);
-                    RectangleF rectRight = new RectangleF((float)(rectCore.Right), 0.0f, gapWidth, fgHeight);
+                    RectangleF rectBottom = new RectangleF(0.0f, rectCore.Bottom, fgWidth, gapHeight);
+                    RectangleF rectRight = new RectangleF(rectCore.Right, 0.0f, gapWidth, fgHeight);
 
                     bool bInTop = rectTop.Contains(pointcp);
                     bool bInRight = rectRight.Contains(pointcp);
@@ -3715,7 +3715,7 @@ namespace OSIsoft.AFModeler
                     {
                         // topright corner
                         float topToPoint = pointcp.Y; // given the rect isn't -ve
-                        float rightToPoint = Math.Abs((float)(rectRight.Right - pointcp.X));
+                        float rightToPoint = Math.Abs(rectRight.Right - pointcp.X);
                         if (topToPoint < rightToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionNorth;
@@ -3728,8 +3728,8 @@ namespace OSIsoft.AFModeler
                     else if (bInRight && bInBottom)
                     {
                         // bottomright corder
-                        float bottomToPoint = Math.Abs((float)(rectBottom.Bottom - pointcp.Y));
-                        float rightToPoint = Math.Abs((float)(rectRight.Right - pointcp.X));
+                        float bottomToPoint = Math.Abs(rectBottom.Bottom - pointcp.Y);
+                        float rightToPoint = Math.Abs(rectRight.Right - pointcp.X);
                         if (bottomToPoint < rightToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionSouth;
@@ -3742,8 +3742,8 @@ namespace OSIsoft.AFModeler
                     else if (bInBottom && bInLeft)
                     {
                         // bottomleft corner
-                        float bottomToPoint = Math.Abs((float)(rectBottom.Bottom - pointcp.Y));
-                        float leftToPoint = (float)pointcp.X; // given rect has been movedto have its left as 0.0
+                        float bottomToPoint = Math.Abs(rectBottom.Bottom - pointcp.Y);
+                        float leftToPoint = pointcp.X; // given rect has been movedto have its left as 0.0
                         if (bottomToPoint < leftToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionSouth;
@@ -3755,8 +3755,8 @@ namespace OSIsoft.AFModeler
                     }
                     else if (bInLeft && bInTop)
                     {
-                        float topToPoint = (float)pointcp.Y;
-                        float leftToPoint = (float)pointcp.X;
+                        float topToPoint = pointcp.Y;
+                        float leftToPoint = pointcp.X;
                         if (topToPoint < leftToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionNorth;
