@@ -365,8 +365,7 @@ namespace OSIsoft.AFModeler
                         RepairAllNamedValues(disp, strOldPersist, strNewPersist, model);
                         connect.Dataset.RepairDataPoints(disp, strModel, model);
                     }
-                    AFElement modelElement = model;
-                    UpdateOrAddNamedValue(disp, "AFElementName", modelElement.UniqueID);
+                    UpdateOrAddNamedValue(disp, "AFElementName", model.UniqueID);
                     UpdateOrAddNamedValue(disp, "KeepInModelSync", bKeepInModelSync.ToString());
                     if (bUpdateModelRevision)
                     {
@@ -687,8 +686,7 @@ namespace OSIsoft.AFModeler
             {
                 return (null);
             }
-            AFTransfer transfer = AFPersist.GetPIPersistObject(strPersist) as AFTransfer;
-            return transfer;
+            return AFPersist.GetPIPersistObject(strPersist) as AFTransfer;
         }
 
         internal static string GetTransferName(PBObjLib.IDualConnector connector)
@@ -865,7 +863,6 @@ namespace OSIsoft.AFModeler
                 return; //already modified
             }
 
-            int redInt = (int)(unattachedMeterColor.R);
             int greenInt = unattachedMeterColor.G * 0x0100;
             int blueInt = unattachedMeterColor.B * 0x010000;
 

@@ -35,7 +35,6 @@ namespace OSIsoft.AFModeler
             AFUtilities.TrackMemoryAddInstance(GetType().Name);
 
             mConnect = connect;
-            bool asserts = Connect.m_bIgnoreAsserts;
             mLayers = layers;
             //Store the Parent are a variable cause we need to pass it down to our layer symbols children
             mDisplayEventHandler = displayEventHandler;
