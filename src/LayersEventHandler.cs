@@ -56,8 +56,8 @@ namespace OSIsoft.AFModeler
 
             if (!mLayerSymbolsEventHandlerCollection.Contains(layer))
             {
-                LayerSymbolsEventHandler layerSymbols = new LayerSymbolsEventHandler(mConnect, mDisplayEventHandler, layer.LayerSymbols);
-                mLayerSymbolsEventHandlerCollection[layer] = layerSymbols;
+                LayerSymbolsEventHandler layerSymbolsEventHandler = new LayerSymbolsEventHandler(mConnect, mDisplayEventHandler, layer.LayerSymbols);
+                mLayerSymbolsEventHandlerCollection[layer] = layerSymbolsEventHandler;
             }
         }
 
