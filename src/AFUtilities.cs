@@ -185,7 +185,7 @@ namespace OSIsoft.AFModeler
             return;
         }
 
-        internal static void RemoveSymbolToLayer(Symbol symbol, LayerSymbols layerSymbols)
+        internal static void RemoveSymbolFromLayer(Symbol symbol, LayerSymbols layerSymbols)
         {
             if ((symbol == null) || (layerSymbols == null))
             {
@@ -213,7 +213,7 @@ namespace OSIsoft.AFModeler
                 return;
             }
             dictSymbolsAlreadyRemoved = new HybridDictionary();
-            RemoveSymbolToLayer(symbol, layerSymbols);
+            RemoveSymbolFromLayer(symbol, layerSymbols);
             dictSymbolsAlreadyRemoved[symbol] = null;
             RemoveLayerSymbolAttachments(layerSymbols, symbol, ref dictSymbolsAlreadyRemoved);
             if (dictSymbolsAlreadyRemoved.Contains(symbol))
@@ -263,17 +263,17 @@ namespace OSIsoft.AFModeler
                 return (false);
             }
 
-            bool bifAnElement = false;
+            bool bIsAnElement = false;
 
             try
             {
-                bifAnElement = SymbolNamedValueExists(sym, "AFElementName");
+                bIsAnElement = SymbolNamedValueExists(sym, "AFElementName");
             }
             catch (Exception) // SystemExceptions.ICoreInvalidArgument
             {
                 // continue
             }
-            return bifAnElement;
+            return bIsAnElement;
         }
 
         internal static bool SymbolIsATransfer(Symbol sym)
@@ -365,8 +365,7 @@ namespace OSIsoft.AFModeler
                         RepairAllNamedValues(disp, strOldPersist, strNewPersist, model);
                         connect.Dataset.RepairDataPoints(disp, strModel, model);
                     }
-                    AFElement modelElement = model;
-                    UpdateOrAddNamedValue(disp, "AFElementName", modelElement.UniqueID);
+                    UpdateOrAddNamedValue(disp, "AFElementName", model.UniqueID);
                     UpdateOrAddNamedValue(disp, "KeepInModelSync", bKeepInModelSync.ToString());
                     if (bUpdateModelRevision)
                     {
@@ -687,8 +686,7 @@ namespace OSIsoft.AFModeler
             {
                 return (null);
             }
-            AFTransfer transfer = AFPersist.GetPIPersistObject(strPersist) as AFTransfer;
-            return transfer;
+            return AFPersist.GetPIPersistObject(strPersist) as AFTransfer;
         }
 
         internal static string GetTransferName(PBObjLib.IDualConnector connector)
@@ -865,9 +863,8 @@ namespace OSIsoft.AFModeler
                 return; //already modified
             }
 
-            int redInt = (int)(unattachedMeterColor.R);
-            int greenInt = (int)(unattachedMeterColor.G) * 0x0100;
-            int blueInt = (int)(unattachedMeterColor.B) * 0x010000;
+            int greenInt = unattachedMeterColor.G * 0x0100;
+            int blueInt = unattachedMeterColor.B * 0x010000;
 
             // symbol colors are stored as BGR
             int color = unattachedMeterColor.R + blueInt + greenInt;
@@ -1036,7 +1033,7 @@ namespace OSIsoft.AFModeler
             try
             {
                 AFUtilities.SetSymObjectValue(sym, afElt);
-                AFUtilities.UpdateOrAddNamedValue(sym, "AFElementName", ((AFBaseElement)afElt).UniqueID);
+                AFUtilities.UpdateOrAddNamedValue(sym, "AFElementName", afElt.UniqueID);
             }
             catch (Exception) // SystemExceptions.ICoreInvalidArgument
             {
@@ -2298,26 +2295,26 @@ namespace OSIsoft.AFModeler
             {
                 return false;
             }
-            bool bGo = false;
+            bool bFound = false;
             System.Collections.ArrayList arylabelSymbol = FindElementLabelSymbol(symbol);
             for (int i = 0; i < arylabelSymbol.Count; i++)
             {
                 Symbol labelSymbol = arylabelSymbol[i] as Symbol;
-                bGo = (bName && IsNameElementLabelSymbol(labelSymbol));
-                if (bGo)
+                bFound = (bName && IsNameElementLabelSymbol(labelSymbol));
+                if (bFound)
                 {
                     MyMarshalRelease.ComRelease(labelSymbol);
                     break;
                 }
-                bGo = (!bName && IsDescriptionElementLabelSymbol(labelSymbol));
-                if (bGo)
+                bFound = (!bName && IsDescriptionElementLabelSymbol(labelSymbol));
+                if (bFound)
                 {
                     MyMarshalRelease.ComRelease(labelSymbol);
                     break;
                 }
                 MyMarshalRelease.ComRelease(labelSymbol);
              }
-            return bGo;
+            return bFound;
         }
 
         internal static bool IsComposite(Symbol symbol)
@@ -2523,7 +2520,7 @@ namespace OSIsoft.AFModeler
             MyMarshalRelease.ComRelease(nvs);
         }
 
-        internal static bool SymbolNamedValueExists(Display disp, String namedValue)
+        internal static bool DisplayNamedValueExists(Display disp, String namedValue)
         {
             if ((disp == null) || (namedValue == null) || (namedValue.Length == 0))
             {
@@ -3650,7 +3647,7 @@ namespace OSIsoft.AFModeler
                     String[] astr = strPortName.Split(aSepChars);
                     if (astr.Length == 2)
                     {
-                        strPortName = astr[0].ToString();
+                        strPortName = astr[0];
                     }
                 }
             }
@@ -3686,8 +3683,8 @@ namespace OSIsoft.AFModeler
             Symbol symbol = connectionPoint.Symbol;
             if (symbol != null)
             {
-                float fgWidth = (float)(Convert.ToSingle(symbol.Width)) + 1.0f;  // hack
-                float fgHeight = (float)(Convert.ToSingle(symbol.Height)) + 1.0f;  // hack
+                float fgWidth = Convert.ToSingle(symbol.Width) + 1.0f;  // hack
+                float fgHeight = Convert.ToSingle(symbol.Height) + 1.0f;  // hack
                 RectangleF rectCore = new RectangleF(((float)0.25) * fgWidth, ((float)0.25) * fgHeight, ((float)0.5) * fgWidth, ((float)0.5) * fgHeight);
                 PointF pointcp = AFUtilities.GetConnectionPointFPosition(connectionPoint); // relative to the the symbol left/top
 
@@ -3699,12 +3696,12 @@ namespace OSIsoft.AFModeler
 
                 if (leftToConnectionPoint != 0.0)
                 {
-                    float gap0 = (float)((fgWidth - rectCore.Width) / 2.0);
-                    float gap1 = (float)((fgHeight - rectCore.Height) / 2.0);
-                    RectangleF rectTop = new RectangleF(0.0f, 0.0f, fgWidth, gap1);
-                    RectangleF rectLeft = new RectangleF(0.0f, 0.0f, gap0, fgHeight);
-                    RectangleF rectBottom = new RectangleF(0.0f, (float)(rectCore.Bottom), fgWidth, gap1);
-                    RectangleF rectRight = new RectangleF((float)(rectCore.Right), 0.0f, gap0, fgHeight);
+                    float gapWidth = (float)((fgWidth - rectCore.Width) / 2.0);
+                    float gapHeight = (float)((fgHeight - rectCore.Height) / 2.0);
+                    RectangleF rectTop = new RectangleF(0.0f, 0.0f, fgWidth, gapHeight);
+                    RectangleF rectLeft = new RectangleF(0.0f, 0.0f, gapWidth, fgHeight);
+                    RectangleF rectBottom = new RectangleF(0.0f, rectCore.Bottom, fgWidth, gapHeight);
+                    RectangleF rectRight = new RectangleF(rectCore.Right, 0.0f, gapWidth, fgHeight);
 
                     bool bInTop = rectTop.Contains(pointcp);
                     bool bInRight = rectRight.Contains(pointcp);
@@ -3715,7 +3712,7 @@ namespace OSIsoft.AFModeler
                     {
                         // topright corner
                         float topToPoint = pointcp.Y; // given the rect isn't -ve
-                        float rightToPoint = Math.Abs((float)(rectRight.Right - pointcp.X));
+                        float rightToPoint = Math.Abs(rectRight.Right - pointcp.X);
                         if (topToPoint < rightToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionNorth;
@@ -3728,8 +3725,8 @@ namespace OSIsoft.AFModeler
                     else if (bInRight && bInBottom)
                     {
                         // bottomright corder
-                        float bottomToPoint = Math.Abs((float)(rectBottom.Bottom - pointcp.Y));
-                        float rightToPoint = Math.Abs((float)(rectRight.Right - pointcp.X));
+                        float bottomToPoint = Math.Abs(rectBottom.Bottom - pointcp.Y);
+                        float rightToPoint = Math.Abs(rectRight.Right - pointcp.X);
                         if (bottomToPoint < rightToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionSouth;
@@ -3742,8 +3739,8 @@ namespace OSIsoft.AFModeler
                     else if (bInBottom && bInLeft)
                     {
                         // bottomleft corner
-                        float bottomToPoint = Math.Abs((float)(rectBottom.Bottom - pointcp.Y));
-                        float leftToPoint = (float)pointcp.X; // given rect has been movedto have its left as 0.0
+                        float bottomToPoint = Math.Abs(rectBottom.Bottom - pointcp.Y);
+                        float leftToPoint = pointcp.X; // given rect has been movedto have its left as 0.0
                         if (bottomToPoint < leftToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionSouth;
@@ -3755,8 +3752,8 @@ namespace OSIsoft.AFModeler
                     }
                     else if (bInLeft && bInTop)
                     {
-                        float topToPoint = (float)pointcp.Y;
-                        float leftToPoint = (float)pointcp.X;
+                        float topToPoint = pointcp.Y;
+                        float leftToPoint = pointcp.X;
                         if (topToPoint < leftToPoint)
                         {
                             connectionDirection = pbConnectionDirection.pbluConnectionDirectionNorth;
@@ -4037,7 +4034,7 @@ namespace OSIsoft.AFModeler
             {
                 symbols = display.Symbols;
                 connectionPoints = symbol.ConnectionPoints;
-                ArrayList arylconnectors = new ArrayList();
+                ArrayList aryConnectors = new ArrayList();
                 for (int i = 1; i <= connectionPoints.Count; i++)
                 {
                     PBObjLib.ConnectionPoint cp = connectionPoints.Item(i);
@@ -4051,7 +4048,7 @@ namespace OSIsoft.AFModeler
                                 PBObjLib.IDualConnector connector = connectors.Item(j);
                                 if ((connector != null) && (!SymbolIsAnElement(connector as Symbol)))
                                 {
-                                    arylconnectors.Add(connector.Name);                                                                        
+                                    aryConnectors.Add(connector.Name);                                                                        
                                 }
                             }
                             MyMarshalRelease.ComRelease(connectors);
@@ -4059,9 +4056,9 @@ namespace OSIsoft.AFModeler
                         }
                     }
                 }
-                for (int i = 0; i < arylconnectors.Count; i++)
+                for (int i = 0; i < aryConnectors.Count; i++)
                 {
-                    string strConnectorName = arylconnectors[i] as string;
+                    string strConnectorName = aryConnectors[i] as string;
                     if (!String.IsNullOrEmpty(strConnectorName))
                     {
                         symbols.Remove(strConnectorName);

@@ -35,7 +35,6 @@ namespace OSIsoft.AFModeler
             AFUtilities.TrackMemoryAddInstance(GetType().Name);
 
             mConnect = connect;
-            bool asserts = Connect.m_bIgnoreAsserts;
             mLayers = layers;
             //Store the Parent are a variable cause we need to pass it down to our layer symbols children
             mDisplayEventHandler = displayEventHandler;
@@ -57,8 +56,8 @@ namespace OSIsoft.AFModeler
 
             if (!mLayerSymbolsEventHandlerCollection.Contains(layer))
             {
-                LayerSymbolsEventHandler layerSymbols = new LayerSymbolsEventHandler(mConnect, mDisplayEventHandler, layer.LayerSymbols);
-                mLayerSymbolsEventHandlerCollection[layer] = layerSymbols;
+                LayerSymbolsEventHandler layerSymbolsEventHandler = new LayerSymbolsEventHandler(mConnect, mDisplayEventHandler, layer.LayerSymbols);
+                mLayerSymbolsEventHandlerCollection[layer] = layerSymbolsEventHandler;
             }
         }
 
