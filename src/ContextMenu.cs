@@ -254,7 +254,7 @@ namespace OSIsoft.AFModeler
         {
             try
             {
-                if (sym.Type != 27 && sym.IsConnected)
+                if (sym.Type != (int)ConstantsEnum.pbluConnector && sym.IsConnected)
                 {
                     if (MessageBox.Show(mConnect.ResourceStr("HAS_CONNECTORS"),
                                         mConnect.ResourceStr("HAS_CONNECTORS_CAPTION"),
