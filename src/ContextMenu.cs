@@ -333,7 +333,7 @@ namespace OSIsoft.AFModeler
             PBObjLib.Display disp = mConnect.ActiveDisplay;
             PBObjLib.SelectedSymbols symbols = null;
             PBObjLib.Symbol symbol = null;
-            frmElementsDlg hifrmElementsDlg = null;
+            frmElementsDlg elementsDlg = null;
             RegistryKey subkey = null;
             try
             {
@@ -362,30 +362,30 @@ namespace OSIsoft.AFModeler
                 }
 
                 DisplayEventHandler deh = mConnect.FindDisplayEventHandler(disp);
-                hifrmElementsDlg = new frmElementsDlg(mConnect);		//		!DISPOSE!
-                hifrmElementsDlg.Database = mConnect.LastDatabase;
+                elementsDlg = new frmElementsDlg(mConnect);		//		!DISPOSE!
+                elementsDlg.Database = mConnect.LastDatabase;
                 if (deh != null)
                 {
                     System.Collections.Specialized.HybridDictionary dictExcludedElements = deh.GetAllElements();
-                    hifrmElementsDlg.SetExcludedElementsList(dictExcludedElements);
+                    elementsDlg.SetExcludedElementsList(dictExcludedElements);
                 }
                 string sKeyPath = UserSettings.PICommonRegPath + "\\AFDisplayBuilder\\frmElementsDlg";
                 subkey = Registry.CurrentUser.CreateSubKey(sKeyPath);
-                hifrmElementsDlg.ShowUnassignedElementsOnly = HelperClass.GetBool(subkey, "ShowUnassignedElementsOnly", true);
-                hifrmElementsDlg.HideSubElements = HelperClass.GetBool(subkey, "HideSubElements", true);
-                if (hifrmElementsDlg.ShowDialog(mConnect.ResourceStr("CAPTION_ASSIGN_ELEMENT")) == DialogResult.OK)
+                elementsDlg.ShowUnassignedElementsOnly = HelperClass.GetBool(subkey, "ShowUnassignedElementsOnly", true);
+                elementsDlg.HideSubElements = HelperClass.GetBool(subkey, "HideSubElements", true);
+                if (elementsDlg.ShowDialog(mConnect.ResourceStr("CAPTION_ASSIGN_ELEMENT")) == DialogResult.OK)
                 {
-                    HelperClass.SaveBool(subkey, "ShowUnassignedElementsOnly", hifrmElementsDlg.ShowUnassignedElementsOnly);
-                    HelperClass.SaveBool(subkey, "HideSubElements", hifrmElementsDlg.HideSubElements);
+                    HelperClass.SaveBool(subkey, "ShowUnassignedElementsOnly", elementsDlg.ShowUnassignedElementsOnly);
+                    HelperClass.SaveBool(subkey, "HideSubElements", elementsDlg.HideSubElements);
                     try
                     {
-                        object selectedElement = hifrmElementsDlg.GetSelection();
+                        object selectedElement = elementsDlg.GetSelection();
                         if (selectedElement != null)
                         {
                             AFElement afElement = null;
                             if (selectedElement is string)
                             {
-                                AFDatabase db = hifrmElementsDlg.Database;
+                                AFDatabase db = elementsDlg.Database;
                                 string sPath = selectedElement as string;
                                 Debug.Assert(Connect.m_bIgnoreAsserts, "PI: 434391 AFDisplayBuilder: NullReferenceException occurs when trying to assign a symbol to an element (en, fr, de, zh-CN).");
                                 if (sPath.Length <= 0)
@@ -413,8 +413,8 @@ namespace OSIsoft.AFModeler
             }
             finally
             {
-                if(hifrmElementsDlg != null)
-                    hifrmElementsDlg.Dispose();
+                if(elementsDlg != null)
+                    elementsDlg.Dispose();
                 if (subkey != null)
                     subkey.Close();
                 MyMarshalRelease.ComRelease(symbol);
