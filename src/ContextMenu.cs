@@ -306,7 +306,7 @@ namespace OSIsoft.AFModeler
                 return true;
             }
         }
-        private void Click(PBObjLib.PBCommandBarButton commandBarButton, ref bool b)
+        private void Click(PBObjLib.PBCommandBarButton commandBarButton, ref bool cancelDefault)
         {
             try
             {
