@@ -813,7 +813,7 @@ namespace OSIsoft.AFModeler
                         Cursor.Current = Cursors.WaitCursor;
                         mConnect.SetIgnoreEvents(true);
                         ArrayList oldOrphanSymbols = new ArrayList();
-                        ArrayList newSymbols = new ArrayList();
+                        ArrayList replacedSymbols = new ArrayList();
                         PBObjLib.Symbols disp_symbols = disp.Symbols;
                         for (int i = 1; i <= disp_symbols.Count; i++)
                         {
@@ -857,7 +857,7 @@ namespace OSIsoft.AFModeler
                                         deh.SwapElementEventHandlerSymbol(elem, orphanSym, newSym);
                                         OSIsoft.PB.AF2.AFDataSet.RepairSymbol(mConnect, newSym, elem);
                                         deh.RepairNameAndDescription(newSym, elem, null);
-                                        newSymbols.Add(orphanSym);
+                                        replacedSymbols.Add(orphanSym);
                                         fRelease = false;
                                     }
                                     MyMarshalRelease.ComRelease(newSym);
@@ -867,13 +867,13 @@ namespace OSIsoft.AFModeler
                         }
                         MyMarshalRelease.ComRelease(disp_symbols);
                         disp_symbols = disp.Symbols;
-                        for (int i = 0; i < newSymbols.Count; i++)
+                        for (int i = 0; i < replacedSymbols.Count; i++)
                         {
-                            PBObjLib.Symbol tmp = newSymbols[i] as PBObjLib.Symbol;
-                            if (tmp != null)
+                            PBObjLib.Symbol replacedSym = replacedSymbols[i] as PBObjLib.Symbol;
+                            if (replacedSym != null)
                             {
-                                string name = tmp.Name;
-                                MyMarshalRelease.ComRelease(tmp);
+                                string name = replacedSym.Name;
+                                MyMarshalRelease.ComRelease(replacedSym);
                                 try
                                 {
                                     disp_symbols.Remove(name);
