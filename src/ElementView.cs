@@ -44,7 +44,7 @@ namespace OSIsoft.AFModeler
         private AFCtlEventHandler mElementSelectedEvent;
         private AFCtlEventHandler mElementDoubleClickEvent;
         private CancelEventHandler mMenuOpeningEvent;
-        private HelpEventHandler mHelpedPressedEvent;
+        private HelpEventHandler mHelpPressedEvent;
         private AFCtlEventHandler mReconnect;
         private OSIsoft.PB.Utilities.Events.ConnectionPoint cpDockWindow = null;
         private DisplayUpgrader mDisplayUpgrader = null;
@@ -287,9 +287,9 @@ namespace OSIsoft.AFModeler
             {
                 browserControl.ElementDoubleClick -= mElementDoubleClickEvent;
             }
-            if (browserControl != null && mHelpedPressedEvent != null)
+            if (browserControl != null && mHelpPressedEvent != null)
             {
-                browserControl.HelpRequested -= mHelpedPressedEvent;
+                browserControl.HelpRequested -= mHelpPressedEvent;
             }
             if (browserControl != null && mReconnect != null)
             {
@@ -298,7 +298,7 @@ namespace OSIsoft.AFModeler
             mElementSelectedEvent = null;
             mMenuOpeningEvent = null;
             mElementDoubleClickEvent = null;
-            mHelpedPressedEvent = null;
+            mHelpPressedEvent = null;
             mReconnect = null;
 
             if (mDisplayUpgrader != null)
@@ -724,14 +724,14 @@ namespace OSIsoft.AFModeler
 				mElementSelectedEvent = AFObjectSelected;
 				mMenuOpeningEvent = OnMenuOpening;
 				mElementDoubleClickEvent = AFObjectDoubleClick;
-				mHelpedPressedEvent = OnHelpPressed;
+				mHelpPressedEvent = OnHelpPressed;
 				mReconnect = new AFCtlEventHandler(BrowserControl_Reconnect);
 
 				// Attach events to browser.
 				BrowserControl.ElementSelected += mElementSelectedEvent;
 				BrowserControl.MenuOpening += mMenuOpeningEvent;
 				BrowserControl.ElementDoubleClick += mElementDoubleClickEvent;
-				BrowserControl.HelpRequested += mHelpedPressedEvent;
+				BrowserControl.HelpRequested += mHelpPressedEvent;
 				BrowserControl.Reconnect += mReconnect;
 
 				controlsInitialized = true;
