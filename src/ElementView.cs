@@ -126,7 +126,6 @@ namespace OSIsoft.AFModeler
             try
             {
                 mConnect = connect;
-                bool isDebug = Connect.m_bIgnoreAsserts;
 
                 // Create the docked element browser
                 CreateElementView();
@@ -153,7 +152,6 @@ namespace OSIsoft.AFModeler
                     mConnect.BrowserViewName,
                     pbDockPosition.pbDockFromLeft,
                     false);
-                bool isDebug = Connect.m_bIgnoreAsserts;
                 if (mDockWindow != null)
                 {
                     // if they don't have any entries on record for the element
@@ -475,7 +473,6 @@ namespace OSIsoft.AFModeler
                 }
                 catch (Exception)
                 {
-                    bool isDebug = Connect.m_bIgnoreAsserts;
                     break;
                 }
             }
