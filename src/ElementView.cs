@@ -204,8 +204,7 @@ namespace OSIsoft.AFModeler
                 MONITORINFO monitorInfo = new MONITORINFO();
                 monitorInfo.cbSize = (uint)Marshal.SizeOf(monitorInfo);
 
-                uint MONITOR_DEFAULTTONEAREST = 2;
-                uint hMonitor = User32.MonitorFromRect(ref rc, MONITOR_DEFAULTTONEAREST);
+                uint hMonitor = User32.MonitorFromRect(ref rc, User32.MONITOR_DEFAULTTONEAREST);
 
                 if (User32.GetMonitorInfo(hMonitor, ref monitorInfo))
                 {
@@ -213,8 +212,7 @@ namespace OSIsoft.AFModeler
                 }
                 else
                 {
-                    uint SPI_GETWORKAREA = 0x0030;
-                    User32.SystemParametersInfo(SPI_GETWORKAREA, 0, ref rcWork, 0);                 
+                    User32.SystemParametersInfo(User32.SPI_GETWORKAREA, 0, ref rcWork, 0);                 
                 }
 
                 mDockWindow.Left = rcWork.right - (mDockWindow.Width + 8);
