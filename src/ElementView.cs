@@ -172,7 +172,7 @@ namespace OSIsoft.AFModeler
 
                     // Create a ConnectionPoint for DockWindow events.
                     cpDockWindow = new OSIsoft.PB.Utilities.Events.ConnectionPoint(
-                        mDockWindow, (EPBDockWindow)this, typeof(EPBDockWindow));
+                        mDockWindow, this, typeof(EPBDockWindow));
                    
                     ControlView = (IDualControlView)(mDockWindow.Views.Add(
                         pbViewType.pbControlView, mConnect.BrowserViewName));
@@ -415,7 +415,7 @@ namespace OSIsoft.AFModeler
             }
             if (xforward != 0 || yforward != 0)
             {
-                IDualDisplay disp = display as IDualDisplay;
+                IDualDisplay disp = display;
                 if (disp != null)
                 {
                     disp.Scroll(xforward, yforward);
