@@ -438,8 +438,7 @@ namespace OSIsoft.AFModeler
 
             bool bWrapped = false;
             Symbol symbol = FindAndSelectObject(afObject, connect, null, out bWrapped);
-            bool bFound = symbol != null;
-            return bFound;
+            return symbol != null;
         }
         //=============================================================================
         /// <summary>
@@ -669,10 +668,8 @@ namespace OSIsoft.AFModeler
                 const uint MIIM_ID = 0x2;
                 miinfo.mask = MIIM_ID;
                 int PROPERTIES_ITEM = 38;
-                bool bPropertiesExists =
-                    User32.GetMenuItemInfo(new IntPtr(MenuHandle), 
+                return User32.GetMenuItemInfo(new IntPtr(MenuHandle), 
                     (uint)PROPERTIES_ITEM, false, ref miinfo);
-                return bPropertiesExists;
            }
 
         internal void ShowElement(AFBaseElement element, bool bShowMessageBox)
