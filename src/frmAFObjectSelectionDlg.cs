@@ -397,8 +397,7 @@ namespace OSIsoft.AFModeler
                 // Model selection requires only a name in the settings
                 if (this.mIdentity == AFIdentity.Model)
                 {
-                    bool enable = txtName.Text.Length > 0;
-                    btnOK.Enabled = enable;
+                    btnOK.Enabled = txtName.Text.Length > 0;
                 }
                 else
                 {
