@@ -410,13 +410,13 @@ namespace OSIsoft.AFModeler
 			LoadPosComboBoxes();
 			SetDialogPreferences();
 
-            Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-            txtModelerVersion.Text += " " + thisExe.GetName().Version.ToString();
+            Assembly thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+            txtModelerVersion.Text += " " + thisAssembly.GetName().Version.ToString();
 
-            AssemblyCompanyAttribute attribCom = (AssemblyCompanyAttribute)thisExe.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true)[0];
+            AssemblyCompanyAttribute attribCom = (AssemblyCompanyAttribute)thisAssembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true)[0];
             txtCompany.Text = attribCom.Company;
             AssemblyCopyrightAttribute attribCopy =
-                (AssemblyCopyrightAttribute)thisExe.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true)[0];
+                (AssemblyCopyrightAttribute)thisAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true)[0];
             txtCopyright.Text = attribCopy.Copyright;
 
             this.txtPIAFVersion.Text += " " + AFModelerMenu.AFSDKVersion();
