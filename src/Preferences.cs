@@ -421,8 +421,8 @@ namespace OSIsoft.AFModeler
 
             this.txtPIAFVersion.Text += " " + AFModelerMenu.AFSDKVersion();
 
-            PISDK.PISDK PISDK = new PISDK.PISDKClass();
-            this.txtPISDKVersion.Text += " " + PISDK.PISDKVersion.Version.ToString() + "." + PISDK.PISDKVersion.BuildID;
+            PISDK.PISDK piSDK = new PISDK.PISDKClass();
+            this.txtPISDKVersion.Text += " " + piSDK.PISDKVersion.Version.ToString() + "." + piSDK.PISDKVersion.BuildID;
 
 		}
 
