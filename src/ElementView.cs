@@ -44,7 +44,7 @@ namespace OSIsoft.AFModeler
         private AFCtlEventHandler mElementSelectedEvent;
         private AFCtlEventHandler mElementDoubleClickEvent;
         private CancelEventHandler mMenuOpeningEvent;
-        private HelpEventHandler mHelpedPressedEvent;
+        private HelpEventHandler mHelpPressedEvent;
         private AFCtlEventHandler mReconnect;
         private OSIsoft.PB.Utilities.Events.ConnectionPoint cpDockWindow = null;
         private DisplayUpgrader mDisplayUpgrader = null;
@@ -126,7 +126,6 @@ namespace OSIsoft.AFModeler
             try
             {
                 mConnect = connect;
-                bool isDebug = Connect.m_bIgnoreAsserts;
 
                 // Create the docked element browser
                 CreateElementView();
@@ -153,7 +152,6 @@ namespace OSIsoft.AFModeler
                     mConnect.BrowserViewName,
                     pbDockPosition.pbDockFromLeft,
                     false);
-                bool isDebug = Connect.m_bIgnoreAsserts;
                 if (mDockWindow != null)
                 {
                     // if they don't have any entries on record for the element
@@ -174,7 +172,7 @@ namespace OSIsoft.AFModeler
 
                     // Create a ConnectionPoint for DockWindow events.
                     cpDockWindow = new OSIsoft.PB.Utilities.Events.ConnectionPoint(
-                        mDockWindow, (EPBDockWindow)this, typeof(EPBDockWindow));
+                        mDockWindow, this, typeof(EPBDockWindow));
                    
                     ControlView = (IDualControlView)(mDockWindow.Views.Add(
                         pbViewType.pbControlView, mConnect.BrowserViewName));
@@ -206,8 +204,7 @@ namespace OSIsoft.AFModeler
                 MONITORINFO monitorInfo = new MONITORINFO();
                 monitorInfo.cbSize = (uint)Marshal.SizeOf(monitorInfo);
 
-                uint MONITOR_DEFAULTTONEAREST = 2;
-                uint hMonitor = User32.MonitorFromRect(ref rc, MONITOR_DEFAULTTONEAREST);
+                uint hMonitor = User32.MonitorFromRect(ref rc, User32.MONITOR_DEFAULTTONEAREST);
 
                 if (User32.GetMonitorInfo(hMonitor, ref monitorInfo))
                 {
@@ -215,8 +212,7 @@ namespace OSIsoft.AFModeler
                 }
                 else
                 {
-                    uint SPI_GETWORKAREA = 0x0030;
-                    User32.SystemParametersInfo(SPI_GETWORKAREA, 0, ref rcWork, 0);                 
+                    User32.SystemParametersInfo(User32.SPI_GETWORKAREA, 0, ref rcWork, 0);                 
                 }
 
                 mDockWindow.Left = rcWork.right - (mDockWindow.Width + 8);
@@ -287,9 +283,9 @@ namespace OSIsoft.AFModeler
             {
                 browserControl.ElementDoubleClick -= mElementDoubleClickEvent;
             }
-            if (browserControl != null && mHelpedPressedEvent != null)
+            if (browserControl != null && mHelpPressedEvent != null)
             {
-                browserControl.HelpRequested -= mHelpedPressedEvent;
+                browserControl.HelpRequested -= mHelpPressedEvent;
             }
             if (browserControl != null && mReconnect != null)
             {
@@ -298,7 +294,7 @@ namespace OSIsoft.AFModeler
             mElementSelectedEvent = null;
             mMenuOpeningEvent = null;
             mElementDoubleClickEvent = null;
-            mHelpedPressedEvent = null;
+            mHelpPressedEvent = null;
             mReconnect = null;
 
             if (mDisplayUpgrader != null)
@@ -419,7 +415,7 @@ namespace OSIsoft.AFModeler
             }
             if (xforward != 0 || yforward != 0)
             {
-                IDualDisplay disp = display as IDualDisplay;
+                IDualDisplay disp = display;
                 if (disp != null)
                 {
                     disp.Scroll(xforward, yforward);
@@ -442,8 +438,7 @@ namespace OSIsoft.AFModeler
 
             bool bWrapped = false;
             Symbol symbol = FindAndSelectObject(afObject, connect, null, out bWrapped);
-            bool bFound = symbol != null;
-            return bFound;
+            return symbol != null;
         }
         //=============================================================================
         /// <summary>
@@ -475,7 +470,6 @@ namespace OSIsoft.AFModeler
                 }
                 catch (Exception)
                 {
-                    bool isDebug = Connect.m_bIgnoreAsserts;
                     break;
                 }
             }
@@ -674,10 +668,8 @@ namespace OSIsoft.AFModeler
                 const uint MIIM_ID = 0x2;
                 miinfo.mask = MIIM_ID;
                 int PROPERTIES_ITEM = 38;
-                bool bPropertiesExists =
-                    User32.GetMenuItemInfo(new IntPtr(MenuHandle), 
+                return User32.GetMenuItemInfo(new IntPtr(MenuHandle), 
                     (uint)PROPERTIES_ITEM, false, ref miinfo);
-                return bPropertiesExists;
            }
 
         internal void ShowElement(AFBaseElement element, bool bShowMessageBox)
@@ -724,14 +716,14 @@ namespace OSIsoft.AFModeler
 				mElementSelectedEvent = AFObjectSelected;
 				mMenuOpeningEvent = OnMenuOpening;
 				mElementDoubleClickEvent = AFObjectDoubleClick;
-				mHelpedPressedEvent = OnHelpPressed;
+				mHelpPressedEvent = OnHelpPressed;
 				mReconnect = new AFCtlEventHandler(BrowserControl_Reconnect);
 
 				// Attach events to browser.
 				BrowserControl.ElementSelected += mElementSelectedEvent;
 				BrowserControl.MenuOpening += mMenuOpeningEvent;
 				BrowserControl.ElementDoubleClick += mElementDoubleClickEvent;
-				BrowserControl.HelpRequested += mHelpedPressedEvent;
+				BrowserControl.HelpRequested += mHelpPressedEvent;
 				BrowserControl.Reconnect += mReconnect;
 
 				controlsInitialized = true;

@@ -410,19 +410,19 @@ namespace OSIsoft.AFModeler
 			LoadPosComboBoxes();
 			SetDialogPreferences();
 
-            Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-            txtModelerVersion.Text += " " + thisExe.GetName().Version.ToString();
+            Assembly thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+            txtModelerVersion.Text += " " + thisAssembly.GetName().Version.ToString();
 
-            AssemblyCompanyAttribute attribCom = (AssemblyCompanyAttribute)thisExe.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true)[0];
+            AssemblyCompanyAttribute attribCom = (AssemblyCompanyAttribute)thisAssembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true)[0];
             txtCompany.Text = attribCom.Company;
             AssemblyCopyrightAttribute attribCopy =
-                (AssemblyCopyrightAttribute)thisExe.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true)[0];
+                (AssemblyCopyrightAttribute)thisAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true)[0];
             txtCopyright.Text = attribCopy.Copyright;
 
             this.txtPIAFVersion.Text += " " + AFModelerMenu.AFSDKVersion();
 
-            PISDK.PISDK PISDK = new PISDK.PISDKClass();
-            this.txtPISDKVersion.Text += " " + PISDK.PISDKVersion.Version.ToString() + "." + PISDK.PISDKVersion.BuildID;
+            PISDK.PISDK piSDK = new PISDK.PISDKClass();
+            this.txtPISDKVersion.Text += " " + piSDK.PISDKVersion.Version.ToString() + "." + piSDK.PISDKVersion.BuildID;
 
 		}
 
