@@ -191,7 +191,7 @@ namespace OSIsoft.AFModeler
             }
         }
 
-        private bool GetBarVisiblity(string RegKeyName, string barName, bool bRunMode)
+        private bool GetBarVisibility(string RegKeyName, string barName, bool bRunMode)
         {
             if (!mConnect.mCreateMenusAndDockedWindows)
             {
@@ -206,7 +206,7 @@ namespace OSIsoft.AFModeler
             return (HelperClass.GetBool(RegKeyName + barName, "Visible", false));
         }
 
-        private bool GetDockedWindowVisiblity(string RegKeyName, string dockedWindowName)
+        private bool GetDockedWindowVisibility(string RegKeyName, string dockedWindowName)
         {
             if (!mConnect.mCreateMenusAndDockedWindows)
             {
@@ -483,7 +483,7 @@ namespace OSIsoft.AFModeler
                 {
                     if (dw.Title == mConnect.BrowserViewName || dw.Title == mConnect.PropertyViewName)
                     {
-                        dw.Visible = GetDockedWindowVisiblity(RegKeyName, dw.Title);
+                        dw.Visible = GetDockedWindowVisibility(RegKeyName, dw.Title);
                         GetRegistryDockedWindowsPosition(dw, false);
                     }
                     MyMarshalRelease.ComRelease(dw);
