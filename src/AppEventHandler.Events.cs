@@ -23,9 +23,9 @@ namespace OSIsoft.AFModeler
             mConnect.PBApp.AfterModeChange += afterModeChangeEventHandler;
             beforeModeChangeEventHandler = new EApplication_BeforeModeChangeEventHandler(BeforeModeChange);
             mConnect.PBApp.BeforeModeChange += beforeModeChangeEventHandler;
-            procBookActivateEventHandler = new EApplication_ProcbookActivateEventHandler(ProcBookDisplayActivate);
+            procBookActivateEventHandler = new EApplication_ProcbookActivateEventHandler(ProcbookActivate);
             mConnect.PBApp.ProcbookActivate += procBookActivateEventHandler;
-            procBookDeactivateEventHandler = new EApplication_ProcbookDeactivateEventHandler(ProcbookDisplayDeactivate);
+            procBookDeactivateEventHandler = new EApplication_ProcbookDeactivateEventHandler(ProcbookDeactivate);
             mConnect.PBApp.ProcbookDeactivate += procBookDeactivateEventHandler;
         }
     }

@@ -643,7 +643,7 @@ namespace OSIsoft.AFModeler
             }
         }
 
-        private void ProcBookDisplayActivate(ProcBook procBook)
+        private void ProcbookActivate(ProcBook procBook)
         {
             if (mConnect.IgnoreEvents)
             {
@@ -669,7 +669,7 @@ namespace OSIsoft.AFModeler
             }
         }
 
-        private void ProcbookDisplayDeactivate(ProcBook procBook)
+        private void ProcbookDeactivate(ProcBook procBook)
         {
             // Save the docked window state
 
