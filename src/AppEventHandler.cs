@@ -772,15 +772,15 @@ namespace OSIsoft.AFModeler
             try
             {
                 RestoreDockedWindowState(mConnect.ActiveDisplay);
-                ArrayList deh = mConnect.GetDisplayHandlers();
-                if (deh != null && 0 < deh.Count)
+                ArrayList handlers = mConnect.GetDisplayHandlers();
+                if (handlers != null && 0 < handlers.Count)
                 {
-                    for (int i = 0; i < deh.Count; i++)
+                    for (int i = 0; i < handlers.Count; i++)
                     {
-                        DisplayEventHandler pd = deh[i] as DisplayEventHandler;
-                        if (pd != null)
+                        DisplayEventHandler deh = handlers[i] as DisplayEventHandler;
+                        if (deh != null)
                         {
-                            pd.ModeChange(modeFlag);
+                            deh.ModeChange(modeFlag);
                         }
                     }
                 }
