@@ -911,7 +911,7 @@ namespace OSIsoft.AFModeler
                     {
                         symbol = symbols.Item(i);
 
-                        if (AFDataSet.VerifyPISystemName((IAFConnect)this.mConnect, display, symbol, ref hybridDictionary))
+                        if (AFDataSet.VerifyPISystemName(this.mConnect, display, symbol, ref hybridDictionary))
                         {
                             bResult = true;
                         }

@@ -301,7 +301,7 @@ namespace OSIsoft.AFModeler
 
                         for (int i = 1; i <= eltList.Count; i++)
                         {
-                            Symbol symPtr = eltList.Item(i) as Symbol;
+                            Symbol symPtr = eltList.Item(i);
 
                             if (symPtr != null)
                             {
@@ -365,7 +365,7 @@ namespace OSIsoft.AFModeler
 
                             if (bComposite)
                             {
-                                RepairNameAndDescription(symbol, promoteToTemplate, ((AFBaseElement)element).Name);
+                                RepairNameAndDescription(symbol, promoteToTemplate, element.Name);
                             }
 
                             CancelDefault = false;
@@ -520,7 +520,7 @@ namespace OSIsoft.AFModeler
                 if (selSymbols.Count == 1)
                 {
                     bool bOpened = false;
-                    Symbol selSymbol = (Symbol)selSymbols.Item(1);
+                    Symbol selSymbol = selSymbols.Item(1);
                     if (mConnect.PBApp.RunMode && (selSymbol != null))
                     {
                         AFElement element = GetElement(selSymbol);
@@ -537,7 +537,7 @@ namespace OSIsoft.AFModeler
                     symbols = PBDisplay.Symbols;
                     for (int i = 1; i <= symbols.Count; i++)
                     {
-                        Symbol symbol = symbols.Item(i) as Symbol;
+                        Symbol symbol = symbols.Item(i);
                         AFUtilities.WriteLineSymbol(symbol);
                         MyMarshalRelease.ComRelease(symbol);
                     }
@@ -1160,7 +1160,7 @@ namespace OSIsoft.AFModeler
                         if (!string.IsNullOrEmpty(sUTCTime))
                         {
                             const string uTCChangedName = "ProcessBook.AFDisplayBuilder.UTCChanged";
-                            IDualNamedValues namedValues = (IDualNamedValues)sym.NamedValues;
+                            IDualNamedValues namedValues = sym.NamedValues;
                             try
                             {
                                 namedValues.Remove(uTCChangedName);
@@ -1296,7 +1296,7 @@ namespace OSIsoft.AFModeler
             {
                 eltList = display.SelectedSymbols;
                 eltList.RemoveAll();
-                existingSymbol = eltList.Add(sym.Name) as Symbol;
+                existingSymbol = eltList.Add(sym.Name);
                 // Without this code, properties of a symbol do not automatically appear; in other words, the ability to change the color, etc with the property editor box.
                 UpdateSelection();
             }
@@ -3317,7 +3317,7 @@ namespace OSIsoft.AFModeler
                 {
                     try
                     {
-                        element = ((AFElement)model).Elements[unsanitizedName];
+                        element = model.Elements[unsanitizedName];
                     }
                     catch (System.Exception)
                     {
@@ -3415,7 +3415,7 @@ namespace OSIsoft.AFModeler
             Symbols symbols = PBDisplay.Symbols;
             for (int i = 1; i <= symbols.Count; i++)
             {
-                Symbol tmpSym = symbols.Item(i) as Symbol;
+                Symbol tmpSym = symbols.Item(i);
                 if (tmpSym != null)
                 {
                     if ((10 == tmpSym.Type) && (CheckInside(tmpSym, dropX, dropY)))
@@ -3826,10 +3826,10 @@ namespace OSIsoft.AFModeler
             Symbol parentSymbol = null;
             if (AFUtilities.IsElementLabelSymbol(symbol))
             {
-                parentSymbol = ((IDualSymbol)symbol).AttachedToSymbol;
+                parentSymbol = symbol.AttachedToSymbol;
                 if (parentSymbol == null)
                 {
-                    object oParent = ((IDualSymbol)symbol).Parent;
+                    object oParent = symbol.Parent;
                     if (oParent is Symbol)
                     {
                         parentSymbol = oParent as Symbol;
