@@ -224,7 +224,7 @@ namespace OSIsoft.AFModeler
                         for (int k = 0; k < labels.Count; k++)
                         {
                             PBObjLib.Symbol label = labels[k] as PBObjLib.Symbol;
-                            if (null != label && label.Type == 4)     // text symbol
+                            if (null != label && label.Type == (int)PBObjLib.pbSYMBOLTYPE.pbSymbolTextField)     // text symbol
                             {
                                 if (AFUtilities.IsNameElementLabelSymbol(label))
                                 {
