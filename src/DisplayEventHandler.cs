@@ -1801,8 +1801,7 @@ namespace OSIsoft.AFModeler
                 return DialogResult.No;
             }
 
-            DialogResult result = MessageBox.Show(mConnect.ResourceStr("MSG_WANT_TO_MAKE_COPY"), mConnect.ResourceStr("DUPLICATE_ELEMENT_CAPTION"), MessageBoxButtons.YesNo);
-            return result;
+            return MessageBox.Show(mConnect.ResourceStr("MSG_WANT_TO_MAKE_COPY"), mConnect.ResourceStr("DUPLICATE_ELEMENT_CAPTION"), MessageBoxButtons.YesNo);
         }
 
         private Point GetRelativePosition(Symbol sym, Symbol parentSym, string position)
@@ -3255,9 +3254,7 @@ namespace OSIsoft.AFModeler
                 return null;
             }
 
-            string name = AFUtilities.GetSymbolNamedValue(symbol, "AFElementName");
-
-            return name;
+            return AFUtilities.GetSymbolNamedValue(symbol, "AFElementName");
         }
 
         internal AFElement GetElement(Symbol symbol, bool bRestoreElement)

@@ -138,8 +138,7 @@ namespace OSIsoft.AFModeler
 
         internal ArrayList Symbols()
         {
-            ArrayList arrList = new ArrayList(this.mSymbols.Keys);
-            return arrList;
+            return new ArrayList(this.mSymbols.Keys);
         }
 
         internal int SymbolCount { get { return this.mSymbols.Count; } }

@@ -93,8 +93,7 @@ namespace OSIsoft.AFModeler
 
         public System.DateTime ToDateTime(string stringDateTime)
         {
-            System.DateTime dt = (System.DateTime)dtc.ConvertFromString(stringDateTime);
-            return dt;
+            return (System.DateTime)dtc.ConvertFromString(stringDateTime);
         }
     }
 }
