@@ -297,11 +297,11 @@ namespace OSIsoft.AFModeler
                     {
                         int iSelected = 0;
 
-                        SelectedSymbols eltList = PBDisplay.SelectedSymbols;
+                        SelectedSymbols selSymbols = PBDisplay.SelectedSymbols;
 
-                        for (int i = 1; i <= eltList.Count; i++)
+                        for (int i = 1; i <= selSymbols.Count; i++)
                         {
-                            Symbol symPtr = eltList.Item(i);
+                            Symbol symPtr = selSymbols.Item(i);
 
                             if (symPtr != null)
                             {
@@ -328,7 +328,7 @@ namespace OSIsoft.AFModeler
                                 }
                             }
                         }
-                        MyMarshalRelease.ComRelease(eltList);
+                        MyMarshalRelease.ComRelease(selSymbols);
 
                         if (iSelected > 1)
                         {
@@ -352,20 +352,20 @@ namespace OSIsoft.AFModeler
                     else if (element != null)
                     {
                         IgnoreElementEvents = true;
-                        AFElement promoteToTemplate = null;
+                        AFElement addedElement = null;
                         Symbol maybeExistingSymbol = AFUtilities.FindSymbol(PBDisplay, element);
                         MyMarshalRelease.ComRelease(maybeExistingSymbol);
-                        promoteToTemplate = element;
+                        addedElement = element;
                         CancelDefault = true;
 
-                        if (promoteToTemplate != null)
+                        if (addedElement != null)
                         {
-                            UpdateElementNamedValues(symbol, promoteToTemplate, false);
-                            OSIsoft.PB.AF2.AFDataSet.RepairSymbol(mConnect, symbol, promoteToTemplate);
+                            UpdateElementNamedValues(symbol, addedElement, false);
+                            OSIsoft.PB.AF2.AFDataSet.RepairSymbol(mConnect, symbol, addedElement);
 
                             if (bComposite)
                             {
-                                RepairNameAndDescription(symbol, promoteToTemplate, element.Name);
+                                RepairNameAndDescription(symbol, addedElement, element.Name);
                             }
 
                             CancelDefault = false;
@@ -1159,15 +1159,15 @@ namespace OSIsoft.AFModeler
                         GetSymbolFromSvg(foundGraphic as string, pbConverter, out sym);
                         if (!string.IsNullOrEmpty(sUTCTime))
                         {
-                            const string uTCChangedName = "ProcessBook.AFDisplayBuilder.UTCChanged";
+                            const string utcChangedName = "ProcessBook.AFDisplayBuilder.UTCChanged";
                             IDualNamedValues namedValues = sym.NamedValues;
                             try
                             {
-                                namedValues.Remove(uTCChangedName);
+                                namedValues.Remove(utcChangedName);
                             }
                             finally
                             {
-                                namedValues.Add(uTCChangedName, sUTCTime);
+                                namedValues.Add(utcChangedName, sUTCTime);
                             }
                         }
 
@@ -1289,14 +1289,14 @@ namespace OSIsoft.AFModeler
                 return;
             }
 
-            SelectedSymbols eltList = null;
+            SelectedSymbols selSymbols = null;
             Symbol existingSymbol = null;
 
             try
             {
-                eltList = display.SelectedSymbols;
-                eltList.RemoveAll();
-                existingSymbol = eltList.Add(sym.Name);
+                selSymbols = display.SelectedSymbols;
+                selSymbols.RemoveAll();
+                existingSymbol = selSymbols.Add(sym.Name);
                 // Without this code, properties of a symbol do not automatically appear; in other words, the ability to change the color, etc with the property editor box.
                 UpdateSelection();
             }
@@ -1306,7 +1306,7 @@ namespace OSIsoft.AFModeler
             finally
             {
                 MyMarshalRelease.ComRelease(existingSymbol);
-                MyMarshalRelease.ComRelease(eltList);
+                MyMarshalRelease.ComRelease(selSymbols);
             }
         }
 
@@ -1660,7 +1660,7 @@ namespace OSIsoft.AFModeler
             var strs = dropStr.Split('\n');
 
             bool savedIgnoreElementEvents = IgnoreElementEvents;
-            bool bSavedIgnoreSuspendPropertyViewChange = mConnect.SuspendPropertyViewChange;
+            bool bSavedSuspendPropertyViewChange = mConnect.SuspendPropertyViewChange;
             string elementName = string.Empty;
             int symHeight = 0;
             sym = null;
@@ -1787,7 +1787,7 @@ namespace OSIsoft.AFModeler
             finally
             {
                 IgnoreElementEvents = savedIgnoreElementEvents;
-                mConnect.SuspendPropertyViewChange = bSavedIgnoreSuspendPropertyViewChange;
+                mConnect.SuspendPropertyViewChange = bSavedSuspendPropertyViewChange;
             }
             return retval;
         }
@@ -2669,11 +2669,11 @@ namespace OSIsoft.AFModeler
                         AFElement internalElement = element.Elements[i];
 
                         MyRectangle tempRect = rect;
-                        Symbol columnSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
-                        if (columnSymbol != null)
+                        Symbol subSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
+                        if (subSymbol != null)
                         {
                             rect = AFUtilities.Union(rect, tempRect);
-                            subSymbols.Add(columnSymbol);
+                            subSymbols.Add(subSymbol);
                         }
                     }
                 }
@@ -2770,12 +2770,12 @@ namespace OSIsoft.AFModeler
                         AFElement internalElement = element.Elements[i];
 
                         MyRectangle tempRect = rect;
-                        Symbol columnSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
+                        Symbol subSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
 
-                        if (columnSymbol != null)
+                        if (subSymbol != null)
                         {
                             rect = AFUtilities.Union(rect, tempRect);
-                            subSymbols.Add(columnSymbol);
+                            subSymbols.Add(subSymbol);
                         }
                     }
                 }
