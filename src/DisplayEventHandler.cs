@@ -2305,7 +2305,7 @@ namespace OSIsoft.AFModeler
             return (position == "Left") || (position == "Right");
         }
 
-        private MyRectangle GetSymbolMyRectangles(Symbol symbol)
+        private MyRectangle GetSymbolAndAttachmentsRectangle(Symbol symbol)
         {
             if (symbol == null)
             {
@@ -2431,7 +2431,7 @@ namespace OSIsoft.AFModeler
                                 {
                                     if (HorizontalPosition(usedMainPosition))
                                     {
-                                        tempRect = GetSymbolMyRectangles(symbolInfo.MainSymbol);
+                                        tempRect = GetSymbolAndAttachmentsRectangle(symbolInfo.MainSymbol);
                                     }
                                     else
                                     {
@@ -2607,7 +2607,7 @@ namespace OSIsoft.AFModeler
 
                         if (HorizontalPosition(labelPosition))
                         {
-                            tempRect = GetSymbolMyRectangles(symbolInfo.MainSymbol);
+                            tempRect = GetSymbolAndAttachmentsRectangle(symbolInfo.MainSymbol);
                         }
 
                         tempRect = UpdateLabelPosition(symbolInfo.Label1, symbolInfo.Label2, tempRect, ref inLabelRect, labelPosition);
