@@ -81,8 +81,8 @@ namespace OSIsoft.AFModeler
         {
             try
             {
-                PITimeServer.PITimeFormat pi_f = new PITimeServer.PITimeFormatClass();
-                pi_f.InputString = timeToValidate;
+                PITimeServer.PITimeFormat timeFormat = new PITimeServer.PITimeFormatClass();
+                timeFormat.InputString = timeToValidate;
                 return true;
             }
             catch
