@@ -2750,14 +2750,14 @@ namespace OSIsoft.AFModeler
 
                 for (int index = 0; index < mainSymbolInfo.SymbolInfoList.Count; index++)
                 {
-                    SymbolInfo tmpSymInfo = mainSymbolInfo.SymbolInfoList[index] as SymbolInfo;
-                    if (tmpSymInfo != null)
+                    SymbolInfo attributeSymbolInfo = mainSymbolInfo.SymbolInfoList[index] as SymbolInfo;
+                    if (attributeSymbolInfo != null)
                     {
-                        if (tmpSymInfo.MainSymbol != null)
+                        if (attributeSymbolInfo.MainSymbol != null)
                         {
-                            AttachToParent(symbol, tmpSymInfo.MainSymbol);
+                            AttachToParent(symbol, attributeSymbolInfo.MainSymbol);
                         }
-                        MyMarshalRelease.ComRelease(tmpSymInfo.MainSymbol);
+                        MyMarshalRelease.ComRelease(attributeSymbolInfo.MainSymbol);
                     }
                 }
 
@@ -2808,10 +2808,10 @@ namespace OSIsoft.AFModeler
             if (disposed)
                 throw new ObjectDisposedException(ToString());
 
-            Symbol tmpSymbol = AddSymbolFromElement(afElt, xPos, yPos, false, bSelectSymbol, fromDrop);
-            MyRectangle newRect = GetBoundingSymbolRectangles(tmpSymbol);
+            Symbol symbol = AddSymbolFromElement(afElt, xPos, yPos, false, bSelectSymbol, fromDrop);
+            MyRectangle newRect = GetBoundingSymbolRectangles(symbol);
             verticalAddition = newRect.Height;
-            return tmpSymbol;
+            return symbol;
         }
 
         internal Symbol AddSymbolFromElement(AFElement afElt, int xPos, int yPos, bool bDuplicate, 
@@ -3412,15 +3412,15 @@ namespace OSIsoft.AFModeler
             Symbols symbols = PBDisplay.Symbols;
             for (int i = 1; i <= symbols.Count; i++)
             {
-                Symbol tmpSym = symbols.Item(i);
-                if (tmpSym != null)
+                Symbol symbol = symbols.Item(i);
+                if (symbol != null)
                 {
-                    if ((10 == tmpSym.Type) && (CheckInside(tmpSym, dropX, dropY)))
+                    if ((10 == symbol.Type) && (CheckInside(symbol, dropX, dropY)))
                     {
-                        aTrend = tmpSym as IDualTrend;
+                        aTrend = symbol as IDualTrend;
                         break;
                     }
-                    MyMarshalRelease.ComRelease(tmpSym);
+                    MyMarshalRelease.ComRelease(symbol);
                 }
             }
             MyMarshalRelease.ComRelease(symbols);
@@ -4174,13 +4174,13 @@ namespace OSIsoft.AFModeler
                     {
                         return;
                     }
-                    AFElement parentElement = GetElement(symbol);
-                    if (parentElement != null)
+                    AFElement element = GetElement(symbol);
+                    if (element != null)
                     {
                         IgnoreElementEvents = true;
 
                         // while the symbol is being deleted, we need to remove the element from the event handler selectively
-                        ElementEventHandler handler = FindElementEventHandler(parentElement);
+                        ElementEventHandler handler = FindElementEventHandler(element);
                         if (handler != null)
                         {
                             handler.RemoveSymbol(symbol);
