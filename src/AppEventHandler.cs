@@ -191,7 +191,7 @@ namespace OSIsoft.AFModeler
             }
         }
 
-        private bool GetBarVisiblity(string RegKeyName, string barName, bool bRunMode)
+        private bool GetBarVisibility(string RegKeyName, string barName, bool bRunMode)
         {
             if (!mConnect.mCreateMenusAndDockedWindows)
             {
@@ -206,7 +206,7 @@ namespace OSIsoft.AFModeler
             return (HelperClass.GetBool(RegKeyName + barName, "Visible", false));
         }
 
-        private bool GetDockedWindowVisiblity(string RegKeyName, string dockedWindowName)
+        private bool GetDockedWindowVisibility(string RegKeyName, string dockedWindowName)
         {
             if (!mConnect.mCreateMenusAndDockedWindows)
             {
@@ -483,7 +483,7 @@ namespace OSIsoft.AFModeler
                 {
                     if (dw.Title == mConnect.BrowserViewName || dw.Title == mConnect.PropertyViewName)
                     {
-                        dw.Visible = GetDockedWindowVisiblity(RegKeyName, dw.Title);
+                        dw.Visible = GetDockedWindowVisibility(RegKeyName, dw.Title);
                         GetRegistryDockedWindowsPosition(dw, false);
                     }
                     MyMarshalRelease.ComRelease(dw);
@@ -643,7 +643,7 @@ namespace OSIsoft.AFModeler
             }
         }
 
-        private void ProcBookDisplayActivate(ProcBook procBook)
+        private void ProcbookActivate(ProcBook procBook)
         {
             if (mConnect.IgnoreEvents)
             {
@@ -669,7 +669,7 @@ namespace OSIsoft.AFModeler
             }
         }
 
-        private void ProcbookDisplayDeactivate(ProcBook procBook)
+        private void ProcbookDeactivate(ProcBook procBook)
         {
             // Save the docked window state
 
@@ -772,15 +772,15 @@ namespace OSIsoft.AFModeler
             try
             {
                 RestoreDockedWindowState(mConnect.ActiveDisplay);
-                ArrayList deh = mConnect.GetDisplayHandlers();
-                if (deh != null && 0 < deh.Count)
+                ArrayList handlers = mConnect.GetDisplayHandlers();
+                if (handlers != null && 0 < handlers.Count)
                 {
-                    for (int i = 0; i < deh.Count; i++)
+                    for (int i = 0; i < handlers.Count; i++)
                     {
-                        DisplayEventHandler pd = deh[i] as DisplayEventHandler;
-                        if (pd != null)
+                        DisplayEventHandler deh = handlers[i] as DisplayEventHandler;
+                        if (deh != null)
                         {
-                            pd.ModeChange(modeFlag);
+                            deh.ModeChange(modeFlag);
                         }
                     }
                 }
@@ -911,7 +911,7 @@ namespace OSIsoft.AFModeler
                     {
                         symbol = symbols.Item(i);
 
-                        if (AFDataSet.VerifyPISystemName((IAFConnect)this.mConnect, display, symbol, ref hybridDictionary))
+                        if (AFDataSet.VerifyPISystemName(this.mConnect, display, symbol, ref hybridDictionary))
                         {
                             bResult = true;
                         }

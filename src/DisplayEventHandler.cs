@@ -297,11 +297,11 @@ namespace OSIsoft.AFModeler
                     {
                         int iSelected = 0;
 
-                        SelectedSymbols eltList = PBDisplay.SelectedSymbols;
+                        SelectedSymbols selSymbols = PBDisplay.SelectedSymbols;
 
-                        for (int i = 1; i <= eltList.Count; i++)
+                        for (int i = 1; i <= selSymbols.Count; i++)
                         {
-                            Symbol symPtr = eltList.Item(i) as Symbol;
+                            Symbol symPtr = selSymbols.Item(i);
 
                             if (symPtr != null)
                             {
@@ -328,7 +328,7 @@ namespace OSIsoft.AFModeler
                                 }
                             }
                         }
-                        MyMarshalRelease.ComRelease(eltList);
+                        MyMarshalRelease.ComRelease(selSymbols);
 
                         if (iSelected > 1)
                         {
@@ -352,20 +352,20 @@ namespace OSIsoft.AFModeler
                     else if (element != null)
                     {
                         IgnoreElementEvents = true;
-                        AFElement promoteToTemplate = null;
+                        AFElement addedElement = null;
                         Symbol maybeExistingSymbol = AFUtilities.FindSymbol(PBDisplay, element);
                         MyMarshalRelease.ComRelease(maybeExistingSymbol);
-                        promoteToTemplate = element;
+                        addedElement = element;
                         CancelDefault = true;
 
-                        if (promoteToTemplate != null)
+                        if (addedElement != null)
                         {
-                            UpdateElementNamedValues(symbol, promoteToTemplate, false);
-                            OSIsoft.PB.AF2.AFDataSet.RepairSymbol(mConnect, symbol, promoteToTemplate);
+                            UpdateElementNamedValues(symbol, addedElement, false);
+                            OSIsoft.PB.AF2.AFDataSet.RepairSymbol(mConnect, symbol, addedElement);
 
                             if (bComposite)
                             {
-                                RepairNameAndDescription(symbol, promoteToTemplate, ((AFBaseElement)element).Name);
+                                RepairNameAndDescription(symbol, addedElement, element.Name);
                             }
 
                             CancelDefault = false;
@@ -520,7 +520,7 @@ namespace OSIsoft.AFModeler
                 if (selSymbols.Count == 1)
                 {
                     bool bOpened = false;
-                    Symbol selSymbol = (Symbol)selSymbols.Item(1);
+                    Symbol selSymbol = selSymbols.Item(1);
                     if (mConnect.PBApp.RunMode && (selSymbol != null))
                     {
                         AFElement element = GetElement(selSymbol);
@@ -537,7 +537,7 @@ namespace OSIsoft.AFModeler
                     symbols = PBDisplay.Symbols;
                     for (int i = 1; i <= symbols.Count; i++)
                     {
-                        Symbol symbol = symbols.Item(i) as Symbol;
+                        Symbol symbol = symbols.Item(i);
                         AFUtilities.WriteLineSymbol(symbol);
                         MyMarshalRelease.ComRelease(symbol);
                     }
@@ -1159,15 +1159,15 @@ namespace OSIsoft.AFModeler
                         GetSymbolFromSvg(foundGraphic as string, pbConverter, out sym);
                         if (!string.IsNullOrEmpty(sUTCTime))
                         {
-                            const string uTCChangedName = "ProcessBook.AFDisplayBuilder.UTCChanged";
-                            IDualNamedValues namedValues = (IDualNamedValues)sym.NamedValues;
+                            const string utcChangedName = "ProcessBook.AFDisplayBuilder.UTCChanged";
+                            IDualNamedValues namedValues = sym.NamedValues;
                             try
                             {
-                                namedValues.Remove(uTCChangedName);
+                                namedValues.Remove(utcChangedName);
                             }
                             finally
                             {
-                                namedValues.Add(uTCChangedName, sUTCTime);
+                                namedValues.Add(utcChangedName, sUTCTime);
                             }
                         }
 
@@ -1289,14 +1289,14 @@ namespace OSIsoft.AFModeler
                 return;
             }
 
-            SelectedSymbols eltList = null;
+            SelectedSymbols selSymbols = null;
             Symbol existingSymbol = null;
 
             try
             {
-                eltList = display.SelectedSymbols;
-                eltList.RemoveAll();
-                existingSymbol = eltList.Add(sym.Name) as Symbol;
+                selSymbols = display.SelectedSymbols;
+                selSymbols.RemoveAll();
+                existingSymbol = selSymbols.Add(sym.Name);
                 // Without this code, properties of a symbol do not automatically appear; in other words, the ability to change the color, etc with the property editor box.
                 UpdateSelection();
             }
@@ -1306,7 +1306,7 @@ namespace OSIsoft.AFModeler
             finally
             {
                 MyMarshalRelease.ComRelease(existingSymbol);
-                MyMarshalRelease.ComRelease(eltList);
+                MyMarshalRelease.ComRelease(selSymbols);
             }
         }
 
@@ -1660,7 +1660,7 @@ namespace OSIsoft.AFModeler
             var strs = dropStr.Split('\n');
 
             bool savedIgnoreElementEvents = IgnoreElementEvents;
-            bool bSavedIgnoreSuspendPropertyViewChange = mConnect.SuspendPropertyViewChange;
+            bool bSavedSuspendPropertyViewChange = mConnect.SuspendPropertyViewChange;
             string elementName = string.Empty;
             int symHeight = 0;
             sym = null;
@@ -1787,7 +1787,7 @@ namespace OSIsoft.AFModeler
             finally
             {
                 IgnoreElementEvents = savedIgnoreElementEvents;
-                mConnect.SuspendPropertyViewChange = bSavedIgnoreSuspendPropertyViewChange;
+                mConnect.SuspendPropertyViewChange = bSavedSuspendPropertyViewChange;
             }
             return retval;
         }
@@ -1801,8 +1801,7 @@ namespace OSIsoft.AFModeler
                 return DialogResult.No;
             }
 
-            DialogResult result = MessageBox.Show(mConnect.ResourceStr("MSG_WANT_TO_MAKE_COPY"), mConnect.ResourceStr("DUPLICATE_ELEMENT_CAPTION"), MessageBoxButtons.YesNo);
-            return result;
+            return MessageBox.Show(mConnect.ResourceStr("MSG_WANT_TO_MAKE_COPY"), mConnect.ResourceStr("DUPLICATE_ELEMENT_CAPTION"), MessageBoxButtons.YesNo);
         }
 
         private Point GetRelativePosition(Symbol sym, Symbol parentSym, string position)
@@ -2306,7 +2305,7 @@ namespace OSIsoft.AFModeler
             return (position == "Left") || (position == "Right");
         }
 
-        private MyRectangle GetSymbolMyRectangles(Symbol symbol)
+        private MyRectangle GetSymbolAndAttachmentsRectangle(Symbol symbol)
         {
             if (symbol == null)
             {
@@ -2432,7 +2431,7 @@ namespace OSIsoft.AFModeler
                                 {
                                     if (HorizontalPosition(usedMainPosition))
                                     {
-                                        tempRect = GetSymbolMyRectangles(symbolInfo.MainSymbol);
+                                        tempRect = GetSymbolAndAttachmentsRectangle(symbolInfo.MainSymbol);
                                     }
                                     else
                                     {
@@ -2608,7 +2607,7 @@ namespace OSIsoft.AFModeler
 
                         if (HorizontalPosition(labelPosition))
                         {
-                            tempRect = GetSymbolMyRectangles(symbolInfo.MainSymbol);
+                            tempRect = GetSymbolAndAttachmentsRectangle(symbolInfo.MainSymbol);
                         }
 
                         tempRect = UpdateLabelPosition(symbolInfo.Label1, symbolInfo.Label2, tempRect, ref inLabelRect, labelPosition);
@@ -2670,11 +2669,11 @@ namespace OSIsoft.AFModeler
                         AFElement internalElement = element.Elements[i];
 
                         MyRectangle tempRect = rect;
-                        Symbol columnSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
-                        if (columnSymbol != null)
+                        Symbol subSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
+                        if (subSymbol != null)
                         {
                             rect = AFUtilities.Union(rect, tempRect);
-                            subSymbols.Add(columnSymbol);
+                            subSymbols.Add(subSymbol);
                         }
                     }
                 }
@@ -2751,14 +2750,14 @@ namespace OSIsoft.AFModeler
 
                 for (int index = 0; index < mainSymbolInfo.SymbolInfoList.Count; index++)
                 {
-                    SymbolInfo tmpSymInfo = mainSymbolInfo.SymbolInfoList[index] as SymbolInfo;
-                    if (tmpSymInfo != null)
+                    SymbolInfo attributeSymbolInfo = mainSymbolInfo.SymbolInfoList[index] as SymbolInfo;
+                    if (attributeSymbolInfo != null)
                     {
-                        if (tmpSymInfo.MainSymbol != null)
+                        if (attributeSymbolInfo.MainSymbol != null)
                         {
-                            AttachToParent(symbol, tmpSymInfo.MainSymbol);
+                            AttachToParent(symbol, attributeSymbolInfo.MainSymbol);
                         }
-                        MyMarshalRelease.ComRelease(tmpSymInfo.MainSymbol);
+                        MyMarshalRelease.ComRelease(attributeSymbolInfo.MainSymbol);
                     }
                 }
 
@@ -2771,12 +2770,12 @@ namespace OSIsoft.AFModeler
                         AFElement internalElement = element.Elements[i];
 
                         MyRectangle tempRect = rect;
-                        Symbol columnSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
+                        Symbol subSymbol = AddSymbol(internalElement, ref tempRect, ref inLabelRect, false, bDuplicate);
 
-                        if (columnSymbol != null)
+                        if (subSymbol != null)
                         {
                             rect = AFUtilities.Union(rect, tempRect);
-                            subSymbols.Add(columnSymbol);
+                            subSymbols.Add(subSymbol);
                         }
                     }
                 }
@@ -2809,10 +2808,10 @@ namespace OSIsoft.AFModeler
             if (disposed)
                 throw new ObjectDisposedException(ToString());
 
-            Symbol tmpSymbol = AddSymbolFromElement(afElt, xPos, yPos, false, bSelectSymbol, fromDrop);
-            MyRectangle newRect = GetBoundingSymbolRectangles(tmpSymbol);
+            Symbol symbol = AddSymbolFromElement(afElt, xPos, yPos, false, bSelectSymbol, fromDrop);
+            MyRectangle newRect = GetBoundingSymbolRectangles(symbol);
             verticalAddition = newRect.Height;
-            return tmpSymbol;
+            return symbol;
         }
 
         internal Symbol AddSymbolFromElement(AFElement afElt, int xPos, int yPos, bool bDuplicate, 
@@ -3255,9 +3254,7 @@ namespace OSIsoft.AFModeler
                 return null;
             }
 
-            string name = AFUtilities.GetSymbolNamedValue(symbol, "AFElementName");
-
-            return name;
+            return AFUtilities.GetSymbolNamedValue(symbol, "AFElementName");
         }
 
         internal AFElement GetElement(Symbol symbol, bool bRestoreElement)
@@ -3317,7 +3314,7 @@ namespace OSIsoft.AFModeler
                 {
                     try
                     {
-                        element = ((AFElement)model).Elements[unsanitizedName];
+                        element = model.Elements[unsanitizedName];
                     }
                     catch (System.Exception)
                     {
@@ -3415,15 +3412,15 @@ namespace OSIsoft.AFModeler
             Symbols symbols = PBDisplay.Symbols;
             for (int i = 1; i <= symbols.Count; i++)
             {
-                Symbol tmpSym = symbols.Item(i) as Symbol;
-                if (tmpSym != null)
+                Symbol symbol = symbols.Item(i);
+                if (symbol != null)
                 {
-                    if ((10 == tmpSym.Type) && (CheckInside(tmpSym, dropX, dropY)))
+                    if ((10 == symbol.Type) && (CheckInside(symbol, dropX, dropY)))
                     {
-                        aTrend = tmpSym as IDualTrend;
+                        aTrend = symbol as IDualTrend;
                         break;
                     }
-                    MyMarshalRelease.ComRelease(tmpSym);
+                    MyMarshalRelease.ComRelease(symbol);
                 }
             }
             MyMarshalRelease.ComRelease(symbols);
@@ -3826,10 +3823,10 @@ namespace OSIsoft.AFModeler
             Symbol parentSymbol = null;
             if (AFUtilities.IsElementLabelSymbol(symbol))
             {
-                parentSymbol = ((IDualSymbol)symbol).AttachedToSymbol;
+                parentSymbol = symbol.AttachedToSymbol;
                 if (parentSymbol == null)
                 {
-                    object oParent = ((IDualSymbol)symbol).Parent;
+                    object oParent = symbol.Parent;
                     if (oParent is Symbol)
                     {
                         parentSymbol = oParent as Symbol;
@@ -4177,13 +4174,13 @@ namespace OSIsoft.AFModeler
                     {
                         return;
                     }
-                    AFElement parentElement = GetElement(symbol);
-                    if (parentElement != null)
+                    AFElement element = GetElement(symbol);
+                    if (element != null)
                     {
                         IgnoreElementEvents = true;
 
                         // while the symbol is being deleted, we need to remove the element from the event handler selectively
-                        ElementEventHandler handler = FindElementEventHandler(parentElement);
+                        ElementEventHandler handler = FindElementEventHandler(element);
                         if (handler != null)
                         {
                             handler.RemoveSymbol(symbol);

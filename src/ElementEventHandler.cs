@@ -138,8 +138,7 @@ namespace OSIsoft.AFModeler
 
         internal ArrayList Symbols()
         {
-            ArrayList arrList = new ArrayList(this.mSymbols.Keys);
-            return arrList;
+            return new ArrayList(this.mSymbols.Keys);
         }
 
         internal int SymbolCount { get { return this.mSymbols.Count; } }
@@ -224,7 +223,7 @@ namespace OSIsoft.AFModeler
                         for (int k = 0; k < labels.Count; k++)
                         {
                             PBObjLib.Symbol label = labels[k] as PBObjLib.Symbol;
-                            if (null != label && label.Type == 4)     // text symbol
+                            if (null != label && label.Type == (int)PBObjLib.pbSYMBOLTYPE.pbSymbolTextField)     // text symbol
                             {
                                 if (AFUtilities.IsNameElementLabelSymbol(label))
                                 {

@@ -81,8 +81,8 @@ namespace OSIsoft.AFModeler
         {
             try
             {
-                PITimeServer.PITimeFormat pi_f = new PITimeServer.PITimeFormatClass();
-                pi_f.InputString = timeToValidate;
+                PITimeServer.PITimeFormat timeFormat = new PITimeServer.PITimeFormatClass();
+                timeFormat.InputString = timeToValidate;
                 return true;
             }
             catch
@@ -93,8 +93,7 @@ namespace OSIsoft.AFModeler
 
         public System.DateTime ToDateTime(string stringDateTime)
         {
-            System.DateTime dt = (System.DateTime)dtc.ConvertFromString(stringDateTime);
-            return dt;
+            return (System.DateTime)dtc.ConvertFromString(stringDateTime);
         }
     }
 }
